@@ -1,0 +1,74 @@
+using System.Runtime.InteropServices;
+
+namespace Cyvofen.Windows.Services;
+
+public sealed class PlaybackAwake : IDisposable
+{
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern nint PowerCreateRequest(ref ReasonContext context);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool PowerSetRequest(nint request, int type);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool PowerClearRequest(nint request, int type);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool CloseHandle(nint handle);
+
+    private const int PowerRequestDisplayRequired = 0;
+    private const int PowerRequestSystemRequired = 1;
+    private readonly object _gate = new();
+    private nint _request;
+    private bool _active;
+
+    public void KeepAwake()
+    {
+        if (!OperatingSystem.IsWindows()) return;
+        lock (_gate)
+        {
+            if (_active) return;
+            if (_request == 0) _request = CreateRequest();
+            if (_request == 0) return;
+            PowerSetRequest(_request, PowerRequestDisplayRequired);
+            PowerSetRequest(_request, PowerRequestSystemRequired);
+            _active = true;
+        }
+    }
+
+    public void AllowSleep()
+    {
+        lock (_gate)
+        {
+            if (!_active || _request == 0) return;
+            PowerClearRequest(_request, PowerRequestDisplayRequired);
+            PowerClearRequest(_request, PowerRequestSystemRequired);
+            _active = false;
+        }
+    }
+
+    private static nint CreateRequest()
+    {
+        var context = new ReasonContext { Version = 0, Flags = 1, SimpleReasonString = "Cyvofen media playback" };
+        var handle = PowerCreateRequest(ref context);
+        return handle == -1 ? 0 : handle;
+    }
+
+    public void Dispose()
+    {
+        AllowSleep();
+        lock (_gate)
+        {
+            if (_request != 0) CloseHandle(_request);
+            _request = 0;
+        }
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct ReasonContext
+    {
+        public uint Version;
+        public uint Flags;
+        [MarshalAs(UnmanagedType.LPWStr)] public string SimpleReasonString;
+    }
+}

@@ -1,0 +1,41 @@
+using Avalonia.Input;
+using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
+using Avalonia.Controls;
+using Cyvofen.Windows.ViewModels;
+
+namespace Cyvofen.Windows.Views
+{
+    public partial class LicenceOverlayView : UserControl
+    {
+        public LicenceOverlayView()
+        {
+            InitializeComponent();
+
+            DataContextChanged += (_, _) =>
+            {
+                if (DataContext is not LicenceViewModel vm) return;
+
+                vm.PropertyChanged += (_, e) =>
+                {
+                    if (e.PropertyName != nameof(LicenceViewModel.Screen)) return;
+
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        if (vm.IsCode)
+                        {
+                            this.FindControl<TextBox>("CodeBox")?.Focus();
+                            return;
+                        }
+
+                        if (vm.IsWelcome)
+                        {
+                            this.FindControl<TextBox>("EmailBox")?.Focus();
+                            return;
+                        }
+                    }, DispatcherPriority.Background);
+                };
+            };
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Cyvofen.Windows.Views;
+
+public partial class SettingsView : UserControl
+{
+    public SettingsView()
+    {
+        InitializeComponent();
+        SizeChanged += (_, e) => FitLists(e.NewSize.Height);
+    }
+
+    private void FitLists(double height)
+    {
+        if (this.FindControl<StackPanel>("ContentPanel") is { } panel)
+            panel.Width = Math.Clamp(Bounds.Width - 248 - 64, 360, 760);
+        if (this.FindControl<ListBox>("OrderList") is { } order)
+            order.Height = Math.Max(300, height - 290);
+        if (this.FindControl<ListBox>("VisibilityList") is { } visibility)
+            visibility.Height = Math.Max(300, height - 340);
+    }
+}

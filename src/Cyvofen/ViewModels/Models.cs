@@ -1,0 +1,66 @@
+using Avalonia;
+using Avalonia.Media;
+using Cyvofen.Linux.Models;
+
+namespace Cyvofen.Linux.ViewModels;
+
+public sealed class ToastItem
+{
+    public required string Message { get; init; }
+    public ToastKind Kind { get; init; }
+    public bool IsError => Kind == ToastKind.Error;
+    public bool IsWarning => Kind == ToastKind.Warning;
+    public bool IsSuccess => Kind == ToastKind.Success;
+    public bool IsInfo => Kind == ToastKind.Info;
+}
+
+public sealed class PlaylistOption
+{
+    public required PlaylistRecord Record { get; init; }
+    public bool IsActive { get; init; }
+    public string Name => Record.Name;
+    public string State => Record.SyncState switch
+    {
+        "ready" => "Ready",
+        "syncing" => $"Importing · {Record.SyncProgress}%",
+        "queued" => "Queued",
+        "error" => "Needs attention",
+        "interrupted" => "Interrupted",
+        var value => value
+    };
+}
+
+public sealed class NavigationItem : ObservableObject
+{
+    private bool _isSelected;
+    public required string Key { get; init; }
+    public required string Label { get; init; }
+    public required Geometry Icon { get; init; }
+    public bool IsSelected { get => _isSelected; set => SetProperty(ref _isSelected, value); }
+}
+
+public sealed class PlayerSurfaceViewModel
+{
+    private readonly TaskCompletionSource _nativeHostReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public PlayerSurfaceViewModel(LibVLCSharp.Shared.MediaPlayer mediaPlayer, MainWindowViewModel shell)
+    {
+        MediaPlayer = mediaPlayer;
+        Shell = shell;
+    }
+
+    public LibVLCSharp.Shared.MediaPlayer MediaPlayer { get; }
+    public MainWindowViewModel Shell { get; }
+
+    public Task NativeHostReady => _nativeHostReady.Task;
+
+    public void MarkNativeHostReady()
+    {
+        _nativeHostReady.TrySetResult();
+    }
+
+    public void CancelNativeHostReady()
+    {
+        _nativeHostReady.TrySetCanceled();
+    }
+}

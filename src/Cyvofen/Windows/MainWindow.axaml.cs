@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace Cyvofen.Windows
+{
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Cyvofen.Windows.Views;
+
+public partial class LiveBrowserView : UserControl
+{
+}

@@ -1,0 +1,10 @@
+namespace Cyvofen.Windows.Models;
+
+public sealed record PlaybackTarget(
+    string Url,
+    string Title,
+    CatalogueKind Kind,
+    string ProviderId,
+    string? Extension,
+    string? Subtitle,
+    string? StreamId);
