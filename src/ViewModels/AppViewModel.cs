@@ -9,7 +9,7 @@ using Cyvofen.Windows.Models;
 namespace Cyvofen.Windows.ViewModels
 {
     // The licence gate.
-    public enum LicenceScreen { Hidden, Checking, Welcome, Code, Link, DevicePicker, TrialUsed, Paywall, MandatoryUpdate }
+    public enum LicenceScreen { None, Checking, Welcome, Code, Link, DevicePicker, TrialUsed, Paywall, MandatoryUpdate }
 
     // "All content", "Favourites", or a category rail.
     public enum CatalogueRailKind { All, Favourites, Category }

@@ -34,6 +34,9 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        NavList.ItemTemplate = SecondaryNavList.ItemTemplate = NavItemTemplate;
+        NavList.ItemsPanel = SecondaryNavList.ItemsPanel = NavItemsPanelTemplate;
+        ToastList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ToastItem>((_, _) => BuildToastView());
         var pageTransition = PageHost.PageTransition;
         void ApplyAnimationSetting() =>
             PageHost.PageTransition = AppSettings.Current.AnimationsEnabled ? pageTransition : null;
@@ -46,7 +49,7 @@ public partial class MainWindow : Window
         // Avalonia's pointer-move events are the portable fallback.
         AddHandler(InputElement.PointerMovedEvent, (_, e) =>
         {
-            var position = PointToScreen(e.GetPosition(this));
+            var position = this.PointToScreen(e.GetPosition(this));
             if (_lastAvaloniaPointer != position)
                 ShowPlaybackControls();
             _lastAvaloniaPointer = position;
@@ -161,7 +164,7 @@ public partial class MainWindow : Window
             if (pointer.HasValue && IsActive)
             {
                 var bounds = new Rect(Bounds.Size);
-                var position = PointToClient(pointer.Value.Position);
+                var position = this.PointToClient(pointer.Value.Position);
                 if (bounds.Contains(position) && (_lastPointer is null
                     || pointer.Value.Position != _lastPointer.Value.Position || pointer.Value.Ignored != _lastPointer.Value.Ignored
                     || pointer.Value.Ignored != 0))

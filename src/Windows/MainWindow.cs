@@ -11,17 +11,13 @@ namespace Cyvofen.Windows;
 
 public partial class MainWindow : Window
 {
-    private                        double _lastExpandedWidth = 210;
-    private bool _isClosed;
-    private readonly MainWindowViewModel _vm;
-
     // Sidebar navigation entry: icon plus label, label hidden while collapsed
     private static readonly IDataTemplate NavItemTemplate = new FuncDataTemplate<object>((item, scope) =>
     {
         var button = new ToggleButton();
         button.Classes.Add("nav");
         button.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
-        button.Bind(Button.CommandProperty, new Binding("$parent[Window].DataContext.NavigateCommand"));
+        button.Bind(Button.CommandProperty, new Binding("$parent[Window].DataContext.NavigateCommand") { TypeResolver = (_, _) => typeof(Window) });
         button.Bind(Button.CommandParameterProperty, new Binding("Key"));
         button.Bind(ToolTip.TipProperty, new Binding("Label"));
 
@@ -44,7 +40,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         label.Bind(TextBlock.TextProperty, new Binding("Label"));
-        label.Bind(IsVisibleProperty, new Binding("$parent[Window].DataContext.IsSidebarExpanded"));
+        label.Bind(IsVisibleProperty, new Binding("$parent[Window].DataContext.IsSidebarExpanded") { TypeResolver = (_, _) => typeof(Window) });
         content.Children.Add(label);
 
         button.Content = content;
@@ -58,19 +54,4 @@ public partial class MainWindow : Window
         panel.SetValue(StackPanel.SpacingProperty, 8d, BindingPriority.Template);
         return panel;
     });
-
-    public MainWindow()
-    {
-        _vm = new MainWindowViewModel();
-        DataContext = _vm;
-        _lastExpandedWidth = _vm.SidebarWidth;
-
-        this.InitializeComponent();
-    }
-
-    // Collapse / expand sidebar
-    private void ToggleSidebar_Click(object? sender, RoutedEventArgs e)
-    {
-        _vm.IsSidebarExpanded = !_vm.IsSidebarExpanded;
-    }
 }

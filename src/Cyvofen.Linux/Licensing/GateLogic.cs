@@ -1,6 +1,6 @@
 using System;
 
-namespace Cyvofen.Linux.Licensing;
+namespace Cyvofen.Windows.Licensing;
 
 /// <summary>
 /// Everything the gate needs to know about one certificate, reduced to structured conditions
@@ -70,8 +70,8 @@ public static class GateRules
         return new GateDecision(
             GateState.Paywall,
             payload.Plan == "trial"
-                ? GateReason.TrialUnavailable
-                : GateReason.SubscriptionInactive,
+                ? GateReason.TrialEnded
+                : GateReason.SubscriptionEnded,
             NeedsRefresh: true);
     }
 }

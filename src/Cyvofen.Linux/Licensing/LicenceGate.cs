@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Cyvofen.Linux.Licensing;
+namespace Cyvofen.Windows.Licensing;
 
 /// <summary>
 /// Device-local licence sidecar: the clock marks the gate remembers between launches.
@@ -320,7 +320,7 @@ public sealed class LicenceGate : IDisposable
 
             ApplyCertificate(payload);
             Evaluate();
-            return RefreshOutcome.Updated;
+            return _real.State == GateState.Unlocked ? RefreshOutcome.Active : RefreshOutcome.NoSubscription;
         }
         finally
         {

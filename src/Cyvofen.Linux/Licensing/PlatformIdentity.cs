@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace Cyvofen.Linux.Licensing;
+namespace Cyvofen.Windows.Licensing;
 
 /// <summary>A stable hardware identity for this machine.</summary>
 public static class PlatformIdentity

@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 
-namespace Cyvofen.Linux.Licensing;
+namespace Cyvofen.Windows.Licensing;
 
 /// <summary>
 /// Where the licence holder's credentials live.

@@ -1,6 +1,6 @@
 using QRCoder;
 
-namespace Cyvofen.Linux.Licensing;
+namespace Cyvofen.Windows.Licensing;
 
 /// <summary>A QR code as a plain boolean grid, free of the QR library's own bit order so the
 /// view never depends on what <c>ModuleMatrix</c> happens to mean.</summary>

@@ -7,11 +7,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Avalonia.Threading;
-using Cyvofen.Linux.Data;
-using Cyvofen.Linux.Models;
-using Cyvofen.Linux.Services;
+using Cyvofen.Windows.Data;
+using Cyvofen.Windows.Models;
+using Cyvofen.Windows.Services;
 
-namespace Cyvofen.Linux.ViewModels;
+namespace Cyvofen.Windows.ViewModels;
 
 /// <summary>
 /// One shared browser for Live TV, Movies and Series.
@@ -653,7 +653,7 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
         }
         else
         {
-            await Task.Run(() => _database.SaveProgress(id, item.Kind, item.ProviderId, 0));
+            await Task.Run(() => _database.SaveProgress(id, item.Kind, item.ProviderId, 0, null));
             _resumeSeconds = 0;
             RaisePlayState();
             Play(item);
@@ -840,10 +840,10 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
                 var details = await _playlists.FetchMovieDetailsAsync(id, item.ProviderId);
                 if (details is { } fetched)
                 {
-                    item.Synopsis = fetched.Synopsis;
-                    if (!string.IsNullOrWhiteSpace(fetched.Title)) item.Subtitle = fetched.Title;
+                    item.Synopsis = fetched.Plot;
+                    if (!string.IsNullOrWhiteSpace(fetched.Duration)) item.Subtitle = fetched.Duration;
                     _ = Task.Run(() =>
-                        _database.UpdateMovieDetails(id, item.ProviderId, fetched.Synopsis, fetched.Title));
+                        _database.UpdateMovieDetails(id, item.ProviderId, fetched.Plot, fetched.Duration));
                     Raise(nameof(SelectedItem));
                 }
             }

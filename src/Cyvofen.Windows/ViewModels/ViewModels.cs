@@ -26,6 +26,11 @@ public abstract class ObservableObject : INotifyPropertyChanged
 
     protected void Raise([CallerMemberName] string? propertyName = null)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+    protected void Raise(params string[] propertyNames)
+    {
+        foreach (var name in propertyNames) Raise(name);
+    }
 }
 
 public sealed class RelayCommand : ICommand

@@ -8,13 +8,10 @@ using Cyvofen.Windows.ViewModels;
 
 namespace Cyvofen.Windows.Views;
 
-public class PlayerSurfaceView : UserControl
+public partial class PlayerSurfaceView : UserControl
 {
     private readonly DispatcherTimer _nativeHostTimer;
     private bool _isAttached;
-
-    internal VideoView VideoHost;
-    internal PlayerOverlayView PlayerOverlay;
 
     public PlayerSurfaceView()
     {
@@ -93,17 +90,5 @@ public class PlayerSurfaceView : UserControl
         _nativeHostTimer.Stop();
         VideoHost.DataContext = null;
         VideoHost.MediaPlayer = null;
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        var nameScope = this.FindNameScope();
-        VideoHost = nameScope?.Find<VideoView>("VideoHost");
-        PlayerOverlay = nameScope?.Find<PlayerOverlayView>("PlayerOverlay");
     }
 }

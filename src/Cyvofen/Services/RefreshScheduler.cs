@@ -1,7 +1,7 @@
-using Cyvofen.Linux.Data;
-using Cyvofen.Linux.Models;
+using Cyvofen.Windows.Data;
+using Cyvofen.Windows.Models;
 
-namespace Cyvofen.Linux.Services;
+namespace Cyvofen.Windows.Services;
 
 public sealed class RefreshScheduler : IDisposable
 {
@@ -27,6 +27,6 @@ public sealed class RefreshScheduler : IDisposable
         catch { }
         finally { Interlocked.Exchange(ref _running, 0); }
     }
-    private static bool IsOlderThan(PlaylistRecord playlist, TimeSpan age) => playlist.LastSyncAt is null || DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeSeconds(playlist.LastSyncAt.Value) > age;
+    private static bool IsOlderThan(PlaylistRecord playlist, TimeSpan age) => playlist.LastSyncAt is null || DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeSeconds((long)playlist.LastSyncAt.Value) > age;
     public void Dispose() => _timer.Dispose();
 }

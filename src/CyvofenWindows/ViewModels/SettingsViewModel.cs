@@ -209,6 +209,7 @@ public sealed class SettingsViewModel : ObservableObject, MainWindowViewModel.IP
     public bool IsAbout => _selectedKey == "about";
 
     public LicenceViewModel Licence => _shell.Licence;
+    public bool HasPlaylist => _shell.ActivePlaylistId is not null;
 
     public ICommand CheckAllCommand { get; }
     public ICommand UncheckAllCommand { get; }

@@ -9,19 +9,11 @@ using Cyvofen.Windows.Models;
 namespace Cyvofen.Windows.Licensing
 {
     public enum EnrolKind { Linked, DeviceLimit, TrialUsedOnDevice }
-    public enum RefreshOutcome { Updated, NoToken, Revoked, Failed }
+    public enum RefreshOutcome { Active, NoSubscription, NoToken, Revoked, Failed }
 
     // Why the licence gate is closed.
     public enum GateReason { None, NoCertificate, Revoked, TrialEnded, SubscriptionEnded, OfflineExpired, ClockChanged }
 
     // State of the licence gate.
     public enum GateState { Starting, SignIn, Unlocked, Paywall }
-
-    // Secret store abstraction.
-    public interface ISecretStore
-    {
-        LicenceSecrets Load();
-        void Save(LicenceSecrets secrets);
-        void Clear();
-    }
 }

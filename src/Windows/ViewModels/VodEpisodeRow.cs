@@ -5,7 +5,7 @@ namespace Cyvofen.Windows.ViewModels;
 
 public sealed class VodEpisodeRow
 {
-    public VodEpisodeRow(SeriesEpisode episode, string fallbackArtwork, int position, int? duration)
+    public VodEpisodeRow(SeriesEpisode episode, string fallbackArtwork, int position = 0, int? duration = null)
     {
         Episode = episode;
         ThumbUrl = string.IsNullOrWhiteSpace(episode.ArtworkUrl) ? fallbackArtwork : episode.ArtworkUrl;

@@ -14,11 +14,6 @@ public partial class PlaylistsView : UserControl
     public static readonly IDataTemplate PlaylistTemplate =
         new FuncDataTemplate<object>((_, _) => BuildPlaylistCard());
 
-    public PlaylistsView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildPlaylistCard()
     {
         var grid = new Grid

@@ -9,11 +9,6 @@ namespace Cyvofen.Windows.Views;
 
 public partial class HomeView : UserControl
 {
-    public HomeView()
-    {
-        InitializeComponent();
-    }
-
     private static ITemplate<Panel?> CreateShelfPanel() =>
         new FuncTemplate<Panel?>(() => new StackPanel
         {

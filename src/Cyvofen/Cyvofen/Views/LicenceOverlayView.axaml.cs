@@ -10,16 +10,6 @@ namespace Cyvofen.Windows.Views;
 
 public partial class LicenceOverlayView : UserControl
 {
-    public LicenceOverlayView()
-    {
-        InitializeComponent();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     // Items panel for the device list.
     private static Panel BuildDeviceListPanel()
     {

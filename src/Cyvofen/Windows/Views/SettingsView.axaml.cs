@@ -26,12 +26,6 @@ public partial class SettingsView : UserControl
     internal static readonly IDataTemplate LicenseRowTemplate =
         new FuncDataTemplate<object>((_, _) => BuildLicenseRow());
 
-    /// <summary>
-    /// Loads the AXAML layout of <see cref="SettingsView"/>.
-    /// </summary>
-    private void InitializeComponent() =>
-        AvaloniaXamlLoader.Load(this);
-
     // Section: overline title above a surface listing the section's shortcuts.
     private static Control BuildSection()
     {

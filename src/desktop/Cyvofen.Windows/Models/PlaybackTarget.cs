@@ -6,5 +6,5 @@ public sealed record PlaybackTarget(
     CatalogueKind Kind,
     string ProviderId,
     string? Extension,
-    string? Subtitle,
-    string? StreamId);
+    string? Subtitle = null,
+    string? StreamId = null);

@@ -110,10 +110,22 @@ public sealed class ApiOfflineException : Exception
 
 /// <summary>The start of the browser-link flow.</summary>
 public sealed record LinkStart(
-    string LinkId, string Code, string VerificationUrl, string QrUrl, DateTimeOffset? ExpiresAt, int Interval);
+    string LinkId, string Code, string VerificationUrl, string QrUrl, DateTimeOffset? ExpiresAt, int Interval)
+{
+    public string Url => VerificationUrl;
+    public int PollInterval => Interval;
+}
 
 /// <summary>One poll of the link.</summary>
-public sealed record LinkPoll(string Status, string Message, string? DeviceToken, string? Certificate);
+public sealed record LinkPoll(string Status, string? Message, string? DeviceToken, string? Certificate)
+{
+    public LinkState State => Status switch
+    {
+        "approved" => LinkState.Approved,
+        "rejected" or "declined" => LinkState.Rejected,
+        _ => LinkState.Pending,
+    };
+}
 
 /// <summary>One activated device under a licence.</summary>
 public sealed record DeviceSummary(string Id, string Name, string Platform, string LastSeenAt);
