@@ -12,6 +12,9 @@ internal static class TestData
     {
         Directory.CreateDirectory(Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        // Until a test points it at the licence stand-in, the licence server is a closed port of this machine.
+        Environment.SetEnvironmentVariable("CYVOFEN_LICENCE_API", "http://127.0.0.1:9");
+        Environment.SetEnvironmentVariable("CYVOFEN_NO_KEYRING", "1");
     }
 
     public static string NewDatabasePath() => Path.Combine(Root, Guid.NewGuid().ToString("N") + ".sqlite");

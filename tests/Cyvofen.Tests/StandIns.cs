@@ -1,0 +1,92 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using Avalonia;
+using Avalonia.Headless;
+using Cyvofen.Tests;
+using Cyvofen.Windows.Data;
+using Cyvofen.Windows.Services;
+
+[assembly: AvaloniaTestApplication(typeof(TestApp))]
+
+namespace Cyvofen.Tests;
+
+// The real App (so the views find their resources) on Avalonia's headless platform.
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<Cyvofen.Windows.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
+
+// The stand-ins of stubs/, each started once per test run on a free port of 127.0.0.1.
+internal static class StandIns
+{
+    private static readonly Lazy<Task<string>> Provider = new(() => StartAsync("provider", "/player_api.php"));
+    private static readonly Lazy<Task<string>> Licence = new(() => StartAsync("licence", "/pricing"));
+
+    public static Task<string> ProviderAsync() => Provider.Value;
+    public static Task<string> LicenceAsync() => Licence.Value;
+
+    public static string RepoRoot { get; } = FindRoot();
+
+    private static string FindRoot()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(directory.FullName, "stubs"))) directory = directory.Parent!;
+        return directory.FullName;
+    }
+
+    public static int FreePort()
+    {
+        using var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private static async Task<string> StartAsync(string name, string probe)
+    {
+        var port = FreePort();
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        foreach (var argument in new[] { "run", "--project", Path.Combine(RepoRoot, "stubs", name), "--", "--port", port.ToString() })
+            start.ArgumentList.Add(argument);
+        var process = Process.Start(start)!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { process.Kill(entireProcessTree: true); } catch { } };
+        var url = $"http://127.0.0.1:{port}";
+        using var http = new HttpClient();
+        for (var deadline = DateTime.UtcNow.AddMinutes(3); DateTime.UtcNow < deadline; await Task.Delay(250))
+        {
+            if (process.HasExited) throw new InvalidOperationException($"The {name} stand-in stopped ({process.ExitCode}).");
+            try { await http.GetAsync(url + probe); return url; }
+            catch (HttpRequestException) { }
+        }
+        throw new TimeoutException($"The {name} stand-in did not start.");
+    }
+
+    // A playlist imported from the provider stand-in into a new database, as the app's PlaylistService does it.
+    public static async Task<Imported> ImportAsync(string user = "demo")
+    {
+        var url = await ProviderAsync();
+        var database = new CyvofenDatabase(TestData.NewDatabasePath());
+        var credentials = new CredentialStore();
+        var playlists = new PlaylistService(database, credentials);
+        var id = await playlists.AddPlaylistAsync("Demo", url, user, user);
+        await Until(() => database.GetPlaylist(id)!.SyncState is "ready" or "error" or "interrupted", TimeSpan.FromMinutes(2));
+        database.SelectPlaylist(id);
+        return new Imported(database, playlists, credentials, id, url);
+    }
+
+    public static async Task Until(Func<bool> condition, TimeSpan? timeout = null)
+    {
+        var deadline = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The condition did not come true in time.");
+            await Task.Delay(50);
+        }
+    }
+}
+
+internal sealed record Imported(CyvofenDatabase Database, PlaylistService Playlists, CredentialStore Credentials, long Id, string Url);
