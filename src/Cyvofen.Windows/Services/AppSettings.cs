@@ -56,12 +56,13 @@ public sealed class AppSettings : INotifyPropertyChanged
     public void ResetToDefaults()
     {
         var defaults = new AppSettings();
+        var changed = typeof(AppSettings).GetProperties().Where(p => p.CanWrite && !Equals(p.GetValue(this), p.GetValue(defaults))).ToList();
         _loading = true;
-        foreach (var property in typeof(AppSettings).GetProperties().Where(p => p.CanWrite))
+        foreach (var property in changed)
             property.SetValue(this, property.GetValue(defaults));
         _loading = false;
         Save();
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
+        foreach (var property in changed) PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property.Name));
     }
 
     private void Set<T>(ref T field, T value, [CallerMemberName] string? name = null)

@@ -5,8 +5,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Cyvofen.Models;
-using Cyvofen.ViewModels;
 
 namespace Cyvofen.Windows.Views;
 

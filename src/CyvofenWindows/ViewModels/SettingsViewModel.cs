@@ -112,6 +112,7 @@ public sealed class SettingsViewModel : ObservableObject, MainWindowViewModel.IP
             () =>
             {
                 AppSettings.Current.ResetToDefaults();
+                Raise(nameof(AutoRefreshEpg)); Raise(nameof(AutoRefreshPlaylist));
                 _shell.Notify("Settings restored to defaults.", ToastKind.Success);
             }));
 
@@ -513,7 +514,7 @@ public sealed class SettingsViewModel : ObservableObject, MainWindowViewModel.IP
         try
         {
             Directory.CreateDirectory(DataFolder);
-            Process.Start(new ProcessStartInfo("explorer.exe") { UseShellExecute = false, ArgumentList = { DataFolder } });
+            Process.Start(new ProcessStartInfo(OperatingSystem.IsWindows() ? "explorer.exe" : "xdg-open") { UseShellExecute = false, ArgumentList = { DataFolder } });
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException or InvalidOperationException)
         { _shell.Notify("Could not open the data folder.", ToastKind.Error); }

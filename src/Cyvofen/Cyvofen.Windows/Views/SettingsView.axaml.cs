@@ -1,6 +1,9 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
+using Cyvofen.Windows.Models;
+using Cyvofen.Windows.ViewModels;
 
 namespace Cyvofen.Windows.Views;
 
@@ -9,6 +12,12 @@ public partial class SettingsView : UserControl
     public SettingsView()
     {
         InitializeComponent();
+        OrderList.ItemTemplate = new FuncDataTemplate<CategoryRecord>((_, _) => BuildOrderRow());
+        VisibilityList.ItemTemplate = new FuncDataTemplate<HiddenCategoryOption>((_, _) => BuildVisibilityRow());
+        LanguageList.ItemTemplate = new FuncDataTemplate<LanguageRow>((_, _) => BuildCategoryLanguageRow());
+        ShortcutList.ItemsPanel = new FuncTemplate<Panel?>(() => BuildItemsPanel());
+        ShortcutList.ItemTemplate = SectionTemplate;
+        CreditList.ItemTemplate = LicenseRowTemplate;
         SizeChanged += (_, e) => FitLists(e.NewSize.Height);
     }
 
