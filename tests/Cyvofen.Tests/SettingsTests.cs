@@ -249,6 +249,12 @@ public sealed class SettingsTests : IDisposable
         IEnumerable<string?> Texts() { Dispatcher.UIThread.RunJobs(); return view.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text); }
 
         Assert.Contains("Start page", Texts());
+        view.GetVisualDescendants().OfType<ComboBox>().First(c => c.IsEffectivelyVisible).SelectedIndex = 1;
+        Assert.Equal("live", page.Prefs.StartPage);
+        page.SelectedKey = "playback";
+        Dispatcher.UIThread.RunJobs();
+        view.GetVisualDescendants().OfType<NumericUpDown>().Single().Value = 7;
+        Assert.Equal(7, page.Prefs.OsdTimeoutSeconds);
         page.SelectedKey = "categories";
         Assert.Contains("EN | News", Texts());
 
