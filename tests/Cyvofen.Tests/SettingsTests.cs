@@ -178,6 +178,7 @@ public sealed class SettingsTests : IDisposable
         page.SelectedKey = "data";
         await StandIns.Until(() => page.CacheSize.EndsWith("KB") || page.CacheSize.EndsWith("MB"));
         page.ClearCacheCommand.Execute(null);
+        Confirm(page, "Clear the artwork cache?");
         await StandIns.Until(() => page.CacheSize == "0 B");
         Assert.Empty(Directory.GetFiles(artwork));
 

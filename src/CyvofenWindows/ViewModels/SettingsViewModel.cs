@@ -98,12 +98,16 @@ public sealed class SettingsViewModel : ObservableObject, MainWindowViewModel.IP
                               ToastKind.Success);
             }));
 
-        ClearCacheCommand = new AsyncRelayCommand(async _ =>
+        ClearCacheCommand = new RelayCommand(_ => Ask(
+            "Clear the artwork cache?",
+            "Channel logos and posters are removed from this device and downloaded again when they are shown.",
+            "Clear cache",
+            async () =>
         {
             await Task.Run(ClearArtwork);
             await RefreshCacheSizeAsync();
             _shell.Notify("Artwork cache cleared.", ToastKind.Success);
-        });
+        }));
 
         ResetCommand = new RelayCommand(_ => Ask(
             "Reset all settings?",
