@@ -11,6 +11,7 @@ namespace Cyvofen.Windows.Views
         public PlaylistsView()
         {
             InitializeComponent();
+            Entries.ItemsPanel = EntriesPanelTemplate;
         }
     }
 }

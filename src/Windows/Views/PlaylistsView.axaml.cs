@@ -196,7 +196,7 @@ public partial class PlaylistsView : UserControl
                     remove
                 }
             },
-            Content = Icon("IconMore")
+            Content = Icon("IconMore", 18)
         };
         ToolTip.SetTip(more, "More");
 

@@ -191,7 +191,7 @@ public sealed class CyvofenDatabase
     {
         using var db = Open();
         using var cmd = db.CreateCommand();
-        cmd.CommandText = "UPDATE playlists SET last_selected_at = unixepoch() WHERE id = $id";
+        cmd.CommandText = "UPDATE playlists SET last_selected_at = unixepoch('subsec') WHERE id = $id";
         cmd.Parameters.AddWithValue("$id", playlistId);
         cmd.ExecuteNonQuery();
     }
