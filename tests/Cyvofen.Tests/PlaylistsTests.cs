@@ -195,19 +195,22 @@ public sealed class PlaylistsTests
     }
 
     [AvaloniaFact]
-    public async Task TheShellsSchedulerRefreshesAFailedPlaylist()
+    public async Task TheShellsSchedulerRefreshesEachPlaylistEvenWhenOneFails()
     {
-        var url = await StandIns.ProviderAsync();
-        var database = new CyvofenDatabase(TestData.NewDatabasePath());
-        var credentials = new CredentialStore();
-        var id = database.AddPlaylist("Failed", url, credentials.Save(url, "demo", "demo"));
-        database.UpdateSync(id, "error", 0, "Refresh failed.");
-        var shell = new MainWindowViewModel(database, new PlaylistService(database, credentials), credentials);
+        // Demo's guide lies in the past (its refresh fails); Failed never imported; Zeta lost its guide.
+        var imported = await StandIns.ImportAsync("noguide");
+        var (database, url) = (imported.Database, imported.Url);
+        var zeta = await imported.Playlists.AddPlaylistAsync("Zeta", url, "demo", "demo");
+        await StandIns.Until(() => database.GetPlaylist(zeta)!.SyncState == "ready", TimeSpan.FromMinutes(2));
+        database.DeleteProgrammeWindow(zeta, DateTimeOffset.MinValue, DateTimeOffset.MaxValue);
+        var failed = database.AddPlaylist("Failed", url, imported.Credentials.Save(url, "demo", "demo"));
+        database.UpdateSync(failed, "error", 0, "Refresh failed.");
+        var shell = Open(imported);
 
         var scheduler = typeof(MainWindowViewModel).GetField("_scheduler", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(shell)!;
         await (Task)scheduler.GetType().GetMethod("TickAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(scheduler, null)!;
-        Assert.Equal("ready", database.GetPlaylist(id)!.SyncState);
-        Assert.True(database.GuideProgrammeCount(id) > 0);
+        Assert.Equal("ready", database.GetPlaylist(failed)!.SyncState);
+        Assert.True(database.GuideProgrammeCount(zeta) > 0);
     }
 
     [Theory]

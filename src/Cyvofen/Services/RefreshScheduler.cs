@@ -21,7 +21,7 @@ public sealed class RefreshScheduler : IDisposable
                 if (_lastAttempt.TryGetValue(playlist.Id, out var attempt) && DateTimeOffset.UtcNow - attempt < TimeSpan.FromHours(1)) continue;
                 _lastAttempt[playlist.Id] = DateTimeOffset.UtcNow;
                 if (settings.AutoRefreshPlaylist && IsOlderThan(playlist, TimeSpan.FromHours(settings.PlaylistRefreshHours))) await _playlists.RetryAsync(playlist.Id);
-                else if (settings.AutoRefreshEpg && ( !_lastGuide.TryGetValue(playlist.Id, out var last) || DateTimeOffset.UtcNow - last > TimeSpan.FromHours(settings.EpgRefreshHours))) { await _playlists.RefreshGuideAsync(playlist.Id); _lastGuide[playlist.Id] = DateTimeOffset.UtcNow; }
+                else if (settings.AutoRefreshEpg && ( !_lastGuide.TryGetValue(playlist.Id, out var last) || DateTimeOffset.UtcNow - last > TimeSpan.FromHours(settings.EpgRefreshHours))) try { await _playlists.RefreshGuideAsync(playlist.Id); _lastGuide[playlist.Id] = DateTimeOffset.UtcNow; } catch { }
             }
         }
         catch { }
