@@ -2,6 +2,7 @@ using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Cyvofen.Windows.ViewModels;
 
 namespace Cyvofen.Windows.Views
@@ -11,6 +12,10 @@ namespace Cyvofen.Windows.Views
         public LicenceOverlayView()
         {
             InitializeComponent();
+            DeviceList.ItemsPanel = new FuncTemplate<Panel?>(BuildDeviceListPanel);
+            DeviceList.ItemTemplate = new FuncDataTemplate<DeviceChoice>((_, _) => BuildDeviceItem());
+            PlanList.ItemsPanel = new FuncTemplate<Panel?>(BuildPlanListPanel);
+            PlanList.ItemTemplate = new FuncDataTemplate<PlanOption>((_, _) => BuildPlanItem());
 
             DataContextChanged += (_, _) =>
             {

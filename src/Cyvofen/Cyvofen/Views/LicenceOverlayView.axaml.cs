@@ -58,7 +58,7 @@ public partial class LicenceOverlayView : UserControl
             Content = grid,
         };
         button.Classes.Add("card");
-        button.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.ChooseDeviceCommand"));
+        button.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.ChooseDeviceCommand") { TypeResolver = (_, _) => typeof(UserControl) });
         button.Bind(Button.CommandParameterProperty, new Binding());
         return button;
     }
