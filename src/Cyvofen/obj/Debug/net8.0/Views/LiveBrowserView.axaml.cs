@@ -6,6 +6,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -31,6 +32,12 @@ public partial class LiveBrowserView : UserControl
                 new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(12)),
                 new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch),
             }
+        });
+
+        view.Styles.Add(new Style(x => x.OfType<ListBox>().Class("channels").Descendant().OfType<ListBoxItem>().Class(":selected")
+            .Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"))
+        {
+            Setters = { new Setter(ContentPresenter.BackgroundProperty, FindAppResource("AccentSoftBrush")) }
         });
 
         view.Styles.Add(new Style(x => Selectors.Or(

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Cyvofen.Windows.Views;
+
+public partial class CatalogueRailView : UserControl
+{
+    public CatalogueRailView()
+    {
+        InitializeComponent();
+    }
+}
