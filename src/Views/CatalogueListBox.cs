@@ -21,16 +21,28 @@ public sealed class CatalogueListBox : ListBox
         if (_scroller is not null) _scroller.ScrollChanged += OnScrollChanged;
     }
 
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        _width = 0;
+        Dispatcher.UIThread.Post(ReportWidth);
+    }
+
     private void OnScrollChanged(object? sender, ScrollChangedEventArgs e)
     {
-        if (_scroller is not { } scroller || DataContext is not CatalogueViewModel vm) return;
-        var width = scroller.Viewport.Width - Padding.Left - Padding.Right;
-        if (width > 0 && Math.Abs(width - _width) >= 1)
-        {
-            _width = width;
-            Dispatcher.UIThread.Post(() => vm.SetGridViewport(width));
-        }
-        if (scroller.Offset.Y + scroller.Viewport.Height * 2 >= scroller.Extent.Height && vm.LoadMoreCommand.CanExecute(null))
+        Dispatcher.UIThread.Post(ReportWidth);
+        if (_scroller is { } scroller && DataContext is CatalogueViewModel vm
+            && scroller.Offset.Y + scroller.Viewport.Height * 2 >= scroller.Extent.Height && vm.LoadMoreCommand.CanExecute(null))
             vm.LoadMoreCommand.Execute(null);
+    }
+
+    // Only a list of grid rows has a width to report.
+    private void ReportWidth()
+    {
+        if (_scroller is not { } scroller || DataContext is not CatalogueViewModel vm || ItemsSource != vm.GridRows) return;
+        var width = scroller.Viewport.Width - Padding.Left - Padding.Right;
+        if (width <= 0 || Math.Abs(width - _width) < 1) return;
+        _width = width;
+        vm.SetGridViewport(width);
     }
 }

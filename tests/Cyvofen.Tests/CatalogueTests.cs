@@ -325,11 +325,18 @@ public sealed class CatalogueTests
 
         Assert.Equal(106, movies.Items.Select(i => i.ProviderId).Distinct().Count());
         Assert.Equal(movies.Items, movies.GridRows.SelectMany(r => r.Items));
+
+        var page = window.GetVisualDescendants().OfType<VodBrowserView>().Single();
+        ((Control)window.Content!).DataContext = shell.Series;
+        Settle(window);
+        Assert.Same(page, window.GetVisualDescendants().OfType<VodBrowserView>().Single());
+        Assert.NotEqual(190, movies.PosterWidth);
+        Assert.Equal(movies.PosterWidth, shell.Series.PosterWidth);
         window.Close();
     }
 
     [AvaloniaFact]
-    public async Task EmptyCatalogueAndEmptyFavouritesSayWhy()
+    public async Task EmptyCatalogueAndEmptyFavouritesSayWhyOnceLoaded()
     {
         var (_, shell) = await ShellAsync("empty");
         var live = await OpenAsync(shell, "live");
@@ -338,7 +345,10 @@ public sealed class CatalogueTests
 
         var (_, demo) = await ShellAsync();
         var series = await OpenAsync(demo, "series");
-        await Rail(series, "Favourites");
+        series.SelectedRailEntry = series.RailEntries.Single(e => e.IsFavourites);
+        Assert.True(series.IsLoading);
+        Assert.False(series.IsEmpty);
+        await StandIns.Until(() => !series.IsLoading);
         Assert.True(series.IsEmpty);
         Assert.Equal("No favourites yet. Star a title to find it here.", series.EmptyText);
     }
