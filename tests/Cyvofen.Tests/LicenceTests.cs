@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -25,29 +24,7 @@ public sealed class LicenceTests
 
     // A second stand-in whose link codes expire after 3 s and whose update data the tests write.
     private static readonly Lazy<Task<string>> Options =
-        new(() => StartLicenceAsync("--link-ttl", "3", "--reject-after", "1000", "--updates", Updates));
-
-    private static async Task<string> StartLicenceAsync(params string[] options)
-    {
-        var port = StandIns.FreePort();
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in new[] { "run", "--project", Path.Combine(StandIns.RepoRoot, "stubs", "licence"), "--", "--port", port.ToString() }.Concat(options))
-            start.ArgumentList.Add(argument);
-        var process = Process.Start(start)!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { process.Kill(entireProcessTree: true); } catch { } };
-        var url = $"http://127.0.0.1:{port}";
-        using var http = new HttpClient();
-        for (var deadline = DateTime.UtcNow.AddMinutes(3); DateTime.UtcNow < deadline; await Task.Delay(250))
-        {
-            try { await http.GetAsync(url + "/pricing"); return url; }
-            catch (HttpRequestException) { Assert.False(process.HasExited, "The licence stand-in stopped."); }
-        }
-        throw new TimeoutException("The licence stand-in did not start.");
-    }
+        new(() => StandIns.StartAsync("licence", "/pricing", "--link-ttl", "3", "--reject-after", "1000", "--updates", Updates));
 
     // LicenceGate.CreateDefault's join, with the state in a folder of the test's own.
     private static LicenceGate Gate(string url)

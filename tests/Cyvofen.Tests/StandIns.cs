@@ -42,11 +42,11 @@ internal static class StandIns
         return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
     }
 
-    private static async Task<string> StartAsync(string name, string probe)
+    public static async Task<string> StartAsync(string name, string probe, params string[] options)
     {
         var port = FreePort();
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (var argument in new[] { "run", "--project", Path.Combine(RepoRoot, "stubs", name), "--", "--port", port.ToString() })
+        foreach (var argument in new[] { "run", "--project", Path.Combine(RepoRoot, "stubs", name), "--", "--port", port.ToString() }.Concat(options))
             start.ArgumentList.Add(argument);
         var process = Process.Start(start)!;
         process.OutputDataReceived += (_, _) => { };
