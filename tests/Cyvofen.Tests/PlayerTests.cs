@@ -1,3 +1,5 @@
+using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Cyvofen.Windows.Models;
@@ -28,12 +30,13 @@ public sealed class PlayerTests
         imported.Database.Page(imported.Id, kind, null, "", 0, 100);
 
     // The video view marks the surface ready once its native window exists; here VLC opens its own.
-    private static async Task PlayingAsync(MainWindowViewModel shell, PlaybackTarget? target = null)
+    private static async Task<MediaPlayer> PlayingAsync(MainWindowViewModel shell, string? providerId = null)
     {
         await StandIns.Until(() => shell.ActivePlayerSurface is not null);
         shell.ActivePlayerSurface!.MarkNativeHostReady();
-        await StandIns.Until(() => shell.Player?.CurrentTarget is { } current && (target is null || current == target)
-            && shell.Player.Player.State == VLCState.Playing && shell.Player.Player.Time > 0);
+        await StandIns.Until(() => shell.Player?.CurrentTarget is { } current && (providerId is null || current.ProviderId == providerId)
+            && shell.Player.Player.State == VLCState.Playing && shell.Player.Player.Time > 0 && (shell.IsPlayerSeekable || shell.IsLivePlayer));
+        return shell.Player!.Player;
     }
 
     private static Task Key(MainWindowViewModel shell, Key key)
@@ -55,5 +58,205 @@ public sealed class PlayerTests
         await Key(shell, Avalonia.Input.Key.Escape);
         await StandIns.Until(() => !shell.IsPlayerVisible);
         Assert.Null(shell.Player.CurrentTarget);
+        }
+
+    [AvaloniaFact]
+    public async Task TransportKeysAndTheOverlayBarsDriveThePlayer()
+    {
+        var (imported, shell) = await ShellAsync();
+        shell.PlayItem(Item(imported, CatalogueKind.Movie, "Colour Bars"));
+        var vlc = await PlayingAsync(shell);
+        await Key(shell, Avalonia.Input.Key.Space);
+        Assert.True(shell.IsPlayerPaused);
+        var held = vlc.Time;
+        await Task.Delay(1500);
+        Assert.InRange(vlc.Time, held - 100, held + 100);
+        await Key(shell, Avalonia.Input.Key.K);
+        await StandIns.Until(() => vlc.Time > held + 500);
+        var before = vlc.Time;
+        await Key(shell, Avalonia.Input.Key.Right);
+        Assert.InRange(vlc.Time, before + 9000, before + 12000);
+        await Key(shell, Avalonia.Input.Key.D5);
+        Assert.InRange(vlc.Position, 0.48f, 0.56f);
+        await Key(shell, Avalonia.Input.Key.OemMinus);
+        Assert.Equal(AppSettings.Current.Volume, vlc.Volume);
+        await Key(shell, Avalonia.Input.Key.M);
+        Assert.True(vlc.Mute);
+        await Key(shell, Avalonia.Input.Key.M);
+
+        // The overlay as the video view shows it: a click on the seek bar and the volume bar commits that fraction.
+        var overlay = new Cyvofen.Windows.Views.PlayerOverlayView { DataContext = shell };
+        var window = new Avalonia.Controls.Window { Width = 1280, Height = 720, Content = overlay };
+        window.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        void Click(Avalonia.Controls.Control bar, double fraction)
+        {
+            var point = bar.TranslatePoint(new Avalonia.Point(bar.Bounds.Width * fraction, bar.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(point, Avalonia.Input.MouseButton.Left);
+            window.MouseUp(point, Avalonia.Input.MouseButton.Left);
+        }
+        Click(overlay.SeekBar, 0.25);
+        await Task.Delay(600);
+        Assert.InRange(vlc.Position, 0.23f, 0.30f);
+        Click(overlay.VolumeBar, 0.5);
+        Assert.Equal(50, AppSettings.Current.Volume);
+        Assert.Equal(50, vlc.Volume);
+        window.Close();
+        shell.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task TrackMenusAspectSpeedAndInfoFollowTheFile()
+    {
+        var (imported, shell) = await ShellAsync();
+        shell.PlayItem(Item(imported, CatalogueKind.Movie, "Sine Wave"));
+        var vlc = await PlayingAsync(shell);
+        await StandIns.Until(() => shell.HasAudioTracks && shell.HasSubtitleTracks);
+        await Key(shell, Avalonia.Input.Key.A);
+        Assert.True(shell.IsAudioMenu);
+        Assert.Collection(shell.PlayerTrackOptions, eng => Assert.Contains("English", eng.Label), fra => Assert.Contains("French", fra.Label));
+        await Key(shell, Avalonia.Input.Key.Down);
+        await Key(shell, Avalonia.Input.Key.Enter);
+        await StandIns.Until(() => shell.Player!.AudioTracks.Single(t => t.IsSelected).Label.Contains("French"));
+        await Key(shell, Avalonia.Input.Key.S);
+        Assert.Equal(["Off", "English"], shell.PlayerTrackOptions.Select(o => o.Label.Split(' ')[0]));
+        await Key(shell, Avalonia.Input.Key.Escape);
+        Assert.False(shell.IsPlayerTrackPickerOpen);
+        Assert.True(shell.IsPlayerVisible);
+        await Key(shell, Avalonia.Input.Key.V);
+        Assert.Equal("16:9", vlc.AspectRatio);
+        await Key(shell, Avalonia.Input.Key.OemCloseBrackets);
+        Assert.Equal(1.25f, vlc.Rate, 0.01f);
+        await Key(shell, Avalonia.Input.Key.I);
+        await StandIns.Until(() => shell.PlayerInfoRows.Any(row => row.Label == "Video" && row.Value.StartsWith("320 × 180")));
+        shell.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task LiveChannelsZapInListOrderWithBannerAndNowNext()
+    {
+        var (imported, shell) = await ShellAsync();
+        var channels = Items(imported, CatalogueKind.Live);
+        shell.PlayItem(channels[0], channels);
+        await PlayingAsync(shell, channels[0].ProviderId);
+        Assert.True(shell.IsLivePlayer);
+        await StandIns.Until(() => shell.HasPlayerNow && shell.HasPlayerNext);
+        await Key(shell, Avalonia.Input.Key.PageDown);
+        Assert.Equal((channels[1].Title, "2"), (shell.PlayerBannerName, shell.PlayerBannerNumber));
+        await PlayingAsync(shell, channels[1].ProviderId);
+        await Key(shell, Avalonia.Input.Key.Up);
+        await Key(shell, Avalonia.Input.Key.Up);
+        await PlayingAsync(shell, channels[^1].ProviderId);
+        Assert.Equal(channels.Count.ToString(), shell.PlayerBannerNumber);
+        shell.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task NextEpisodeAndUpNextFollowTheSeries()
+    {
+        var (imported, shell) = await ShellAsync();
+        var show = Item(imported, CatalogueKind.Series, "Control Room");
+        var episodes = await imported.Playlists.FetchEpisodesAsync(imported.Id, show.ProviderId);
+        shell.OpenEpisode(episodes[0], episodes, show.Title);
+        await PlayingAsync(shell, episodes[0].ProviderId);
+        await Key(shell, Avalonia.Input.Key.N);
+        Assert.Equal(episodes[1], shell.CurrentEpisode);
+        await PlayingAsync(shell, episodes[1].ProviderId);
+        shell.SeekToFraction(0.97);
+        await StandIns.Until(() => shell.IsUpNextVisible);
+        Assert.Contains(episodes[2].Title, shell.UpNextTitle);
+        shell.UpNextPlayNowCommand.Execute(null);
+        await PlayingAsync(shell, episodes[2].ProviderId);
+        Assert.Equal("Control Room", shell.PlayerTitle);
+        shell.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task ProgressIsSavedResumedAndStartOverBeginsAgain()
+    {
+        var (imported, shell) = await ShellAsync();
+        var movie = Item(imported, CatalogueKind.Movie, "La Mire");
+        shell.PlayItem(movie);
+        var vlc = await PlayingAsync(shell);
+        shell.SeekToFraction(0.5);
+        await StandIns.Until(() => imported.Database.GetProgress(imported.Id, CatalogueKind.Movie, movie.ProviderId).position > 36);
+        Assert.Contains(imported.Database.HomeRows(imported.Id, "continue"), row => row.ProviderId == movie.ProviderId);
+        shell.ClosePlayer();
+        await StandIns.Until(() => !shell.IsPlayerVisible);
+        await Task.Delay(300); // closing the player hands control back to the gate, which may lock again
+        shell.Licence.PreviewScreen(LicenceScreen.None);
+        shell.PlayItem(movie);
+        await PlayingAsync(shell);
+        await StandIns.Until(() => vlc.Time >= 36000);
+        shell.StartOverCommand.Execute(null);
+        await Task.Delay(500);
+        Assert.True(vlc.Time < 10000);
+        shell.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task FullscreenFavouriteAndExternalPlayer()
+    {
+        var (imported, shell) = await ShellAsync();
+        var window = new Cyvofen.Windows.MainWindow { DataContext = shell };
+        var movie = Item(imported, CatalogueKind.Movie, "Le Signal");
+        shell.PlayItem(movie);
+        var vlc = await PlayingAsync(shell);
+        await Key(shell, Avalonia.Input.Key.F);
+        Assert.True(shell.IsPlayerFullscreen);
+        shell.PlayerFavouriteCommand.Execute(null);
+        Assert.Contains(imported.Database.FavouriteItems(imported.Id, CatalogueKind.Movie), item => item.ProviderId == movie.ProviderId);
+        var opened = Path.Combine(TestData.Root, "external.txt");
+        AppSettings.Current.ExternalPlayer = $"/bin/sh -c 'echo \"$0\" > {opened}'";
+        try
+        {
+            shell.PlayerExternalCommand.Execute(null);
+            await StandIns.Until(() => File.Exists(opened) && File.ReadAllText(opened).Contains("/movie/demo/demo/"));
+            await StandIns.Until(() => vlc.State == VLCState.Paused);
+        }
+        finally { AppSettings.Current.ExternalPlayer = ""; }
+        shell.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task LocalFileOpensAsTheWindowOpensIt()
+    {
+        var (imported, shell) = await ShellAsync();
+        var file = Path.Combine(TestData.Root, "clip.mkv");
+        using (var http = new HttpClient())
+            await File.WriteAllBytesAsync(file, await http.GetByteArrayAsync(imported.Url + "/movie/demo/demo/201.mkv"));
+        var window = new Cyvofen.Windows.MainWindow { DataContext = shell };
+        typeof(Cyvofen.Windows.MainWindow).GetMethod("OpenLocal", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(window, [file]);
+        await PlayingAsync(shell, "local:" + file);
+        Assert.Equal("clip.mkv", shell.PlayerTitle);
+        Assert.StartsWith("file://", shell.Player!.CurrentTarget!.Url);
+        shell.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task AFailingStreamRetriesThenShowsTheErrorAndRetry()
+    {
+        var (_, shell) = await ShellAsync();
+        shell.OpenTarget(new PlaybackTarget($"http://127.0.0.1:{StandIns.FreePort()}/movie.mkv", "Gone", CatalogueKind.Movie, "gone", "mkv"));
+        await StandIns.Until(() => shell.ActivePlayerSurface is not null);
+        shell.ActivePlayerSurface!.MarkNativeHostReady();
+        await StandIns.Until(() => shell.PlayerBusyText == "Reconnecting…");
+        await StandIns.Until(() => shell.HasPlayerError, TimeSpan.FromSeconds(60));
+        Assert.Contains("three retries", shell.PlayerError);
+        shell.RetryPlayerCommand.Execute(null);
+        await StandIns.Until(() => !shell.HasPlayerError);
+        shell.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task NothingPlaysWhileTheLicenceGateIsLocked()
+    {
+        var (imported, shell) = await ShellAsync(unlocked: false);
+        shell.PlayItem(Item(imported, CatalogueKind.Movie, "The Test Pattern"));
+        Assert.False(shell.IsPlayerVisible);
+        Assert.Null(shell.ActivePlayerSurface);
+        Assert.False(shell.HandlePlayerKey(Avalonia.Input.Key.Space, KeyModifiers.None));
+        shell.Dispose();
     }
 }

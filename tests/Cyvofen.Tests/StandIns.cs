@@ -14,7 +14,7 @@ namespace Cyvofen.Tests;
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<Cyvofen.Windows.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<Cyvofen.Windows.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
 // The stand-ins of stubs/, each started once per test run on a free port of 127.0.0.1.
