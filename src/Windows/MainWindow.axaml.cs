@@ -112,8 +112,17 @@ public partial class MainWindow : Window
             if (DataContext is MainWindowViewModel automated)
                 TestAutomation.AttachIfRequested(this, automated);
             var argument = Environment.GetCommandLineArgs().Skip(1).FirstOrDefault(File.Exists);
-            if (argument != null)
-                OpenLocal(argument);
+            if (argument != null && DataContext is MainWindowViewModel starting)
+            {
+                // The licence check has only started here: open the file once the gate unlocks.
+                void OpenWhenUnlocked(object? _, System.ComponentModel.PropertyChangedEventArgs e)
+                {
+                    if (starting.Licence.IsLocked) return;
+                    starting.Licence.PropertyChanged -= OpenWhenUnlocked;
+                    OpenLocal(argument);
+                }
+                starting.Licence.PropertyChanged += OpenWhenUnlocked;
+            }
         };
     }
 
