@@ -78,27 +78,29 @@ public sealed class PlayerTests
         Assert.InRange(vlc.Time, before + 9000, before + 12000);
         await Key(shell, Avalonia.Input.Key.D5);
         Assert.InRange(vlc.Position, 0.48f, 0.56f);
+        shell.SetVolume(80, false);
         await Key(shell, Avalonia.Input.Key.OemMinus);
-        Assert.Equal(AppSettings.Current.Volume, vlc.Volume);
+        Assert.Equal((75, 75), (AppSettings.Current.Volume, vlc.Volume));
         await Key(shell, Avalonia.Input.Key.M);
         Assert.True(vlc.Mute);
         await Key(shell, Avalonia.Input.Key.M);
 
-        // The overlay as the video view shows it: a click on the seek bar and the volume bar commits that fraction.
+        // The overlay as the video view shows it: a drag on the seek bar or the volume bar commits where it ends.
         var overlay = new Cyvofen.Windows.Views.PlayerOverlayView { DataContext = shell };
         var window = new Avalonia.Controls.Window { Width = 1280, Height = 720, Content = overlay };
         window.Show();
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-        void Click(Avalonia.Controls.Control bar, double fraction)
+        void Drag(Avalonia.Controls.Control bar, double fraction)
         {
-            var point = bar.TranslatePoint(new Avalonia.Point(bar.Bounds.Width * fraction, bar.Bounds.Height / 2), window)!.Value;
-            window.MouseDown(point, Avalonia.Input.MouseButton.Left);
-            window.MouseUp(point, Avalonia.Input.MouseButton.Left);
+            Point At(double f) => bar.TranslatePoint(new Point(bar.Bounds.Width * f, bar.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(At(0.9), MouseButton.Left);
+            window.MouseMove(At(fraction));
+            window.MouseUp(At(fraction), MouseButton.Left);
         }
-        Click(overlay.SeekBar, 0.25);
+        Drag(overlay.SeekBar, 0.25);
         await Task.Delay(600);
         Assert.InRange(vlc.Position, 0.23f, 0.30f);
-        Click(overlay.VolumeBar, 0.5);
+        Drag(overlay.VolumeBar, 0.5);
         Assert.Equal(50, AppSettings.Current.Volume);
         Assert.Equal(50, vlc.Volume);
         window.Close();
