@@ -166,9 +166,10 @@ public sealed class SearchViewModel : ObservableObject, MainWindowViewModel.IPag
         var version = ++_searchVersion;
         var playlist = _shell.ActivePlaylistId;
         var query = Query;
+        IsSearching = true;
 
         var results = await Task.Run(() => Enum.GetValues<CatalogueKind>()
-            .Select(kind => (kind, items: _database.Page(playlist, kind, null, query, 0, 49)))
+            .Select(kind => (kind, items: !string.IsNullOrWhiteSpace(query) ? _database.Page(playlist, kind, null, query, 0, 49) : []))
             .ToList());
         if (version != _searchVersion || playlist != _shell.ActivePlaylistId) return;
 

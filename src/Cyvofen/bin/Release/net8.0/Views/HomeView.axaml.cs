@@ -10,6 +10,7 @@ using Avalonia;
 using QRCoder;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Cyvofen.Windows.ViewModels;
 
 namespace Cyvofen.Windows.Views
 {
@@ -19,6 +20,11 @@ namespace Cyvofen.Windows.Views
         {
             InitializeComponent();
             AddViewResources();
+            ContinueList.ItemTemplate = new FuncDataTemplate<HomeCard>((_, _) => (Control)XamlClosure_6.Build_12(null!));
+            ContinueList.ItemsPanel = ChannelList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_6.Build_13(null!));
+            ChannelList.ItemTemplate = new FuncDataTemplate<HomeTile>((_, _) => (Control)XamlClosure_6.Build_14(null!));
+            MediaList.ItemTemplate = CreateMediaCardTemplate();
+            MediaList.ItemsPanel = CreateShelfPanel();
         }
 
         private void AddViewResources()
@@ -95,7 +101,7 @@ namespace Cyvofen.Windows.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             title.Classes.Add("h2");
-            title.Bind(TextBlock.TextProperty, new TemplateBinding(Carousel.TitleProperty));
+            title.Bind(TextBlock.TextProperty, new TemplateBinding(Carousel.TitleProperty), BindingPriority.Template);
             header.Children.Add(title);
 
             var headerAction = new ContentPresenter
@@ -104,7 +110,7 @@ namespace Cyvofen.Windows.Views
                 Margin = new Thickness(0, 0, 12, 0)
             };
             Grid.SetColumn(headerAction, 1);
-            headerAction.Bind(ContentPresenter.ContentProperty, new TemplateBinding(Carousel.HeaderActionProperty));
+            headerAction.Bind(ContentPresenter.ContentProperty, new TemplateBinding(Carousel.HeaderActionProperty), BindingPriority.Template);
             header.Children.Add(headerAction);
 
             var previous = new Button
@@ -130,8 +136,8 @@ namespace Cyvofen.Windows.Views
             {
                 Margin = new Thickness(10)
             };
-            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
-            presenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
+            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), BindingPriority.Template);
+            presenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty), BindingPriority.Template);
 
             var scroll = new ScrollViewer
             {
