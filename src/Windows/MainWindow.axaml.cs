@@ -122,6 +122,7 @@ public partial class MainWindow : Window
                     OpenLocal(argument);
                 }
                 starting.Licence.PropertyChanged += OpenWhenUnlocked;
+                OpenWhenUnlocked(null, new(nameof(LicenceViewModel.IsLocked)));
             }
         };
     }
