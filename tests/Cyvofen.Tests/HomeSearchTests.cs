@@ -211,26 +211,6 @@ public sealed class YouTubeCollection;
 [Collection(nameof(YouTubeTests))]
 public sealed class YouTubeTests
 {
-    private static async Task<T> WithBrowser<T>(string script, Func<string, Task<T>> run)
-    {
-        var folder = Directory.CreateTempSubdirectory("browser").FullName;
-        var browser = Path.Combine(folder, "xdg-open");
-        File.WriteAllText(browser, script.Replace("$OUT", Path.Combine(folder, "opened")));
-        File.SetUnixFileMode(browser, (UnixFileMode)0b111_101_101);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
-        try { return await run(Path.Combine(folder, "opened")); }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
-    }
-
-    private const string Recorder = "#!/bin/sh\necho \"$1\" >> \"$OUT\"\n";
-
-    private static async Task<string[]> Opened(string file, int count)
-    {
-        await StandIns.Until(() => File.Exists(file) && File.ReadAllLines(file).Length >= count);
-        return File.ReadAllLines(file);
-    }
-
     private static MainWindowViewModel Shell()
     {
         var database = new CyvofenDatabase(TestData.NewDatabasePath());
@@ -242,16 +222,16 @@ public sealed class YouTubeTests
     public async Task YouTubePageOpensSearchHomeAndHistoryInTheBrowser()
     {
         var youtube = Shell().YouTube;
-        var opened = await WithBrowser(Recorder, async file =>
+        var opened = await StandIns.WithBrowser(StandIns.Recorder, async file =>
         {
             youtube.SearchCommand.Execute(null);
             youtube.Query = "lofi beats";
             youtube.SearchCommand.Execute(null);
-            await Opened(file, 1);
+            await StandIns.Opened(file, 1);
             youtube.OpenCommand.Execute(null);
-            await Opened(file, 2);
+            await StandIns.Opened(file, 2);
             youtube.HistoryCommand.Execute(null);
-            return await Opened(file, 3);
+            return await StandIns.Opened(file, 3);
         });
         Assert.Equal(["https://www.youtube.com/results?search_query=lofi%20beats", "https://www.youtube.com/", "https://www.youtube.com/feed/history"], opened);
     }
@@ -261,7 +241,7 @@ public sealed class YouTubeTests
     {
         var youtube = Shell().YouTube;
         youtube.Query = "  AC/DC & more?#1  ";
-        var opened = await WithBrowser(Recorder, file => { youtube.SearchCommand.Execute(null); return Opened(file, 1); });
+        var opened = await StandIns.WithBrowser(StandIns.Recorder, file => { youtube.SearchCommand.Execute(null); return StandIns.Opened(file, 1); });
         Assert.Equal("https://www.youtube.com/results?search_query=AC%2FDC%20%26%20more%3F%231", Assert.Single(opened));
     }
 
@@ -269,7 +249,7 @@ public sealed class YouTubeTests
     public async Task BrowserThatCannotStartGivesAnErrorToast()
     {
         var shell = Shell();
-        await WithBrowser("#!/nonexistent/interpreter\n", _ => { shell.YouTube.OpenCommand.Execute(null); return Task.FromResult(0); });
+        await StandIns.WithBrowser("#!/nonexistent/interpreter\n", _ => { shell.YouTube.OpenCommand.Execute(null); return Task.FromResult(0); });
         Assert.Contains(shell.Toasts, toast => toast.Kind == ToastKind.Error && toast.Message.StartsWith("Couldn't open your browser"));
     }
 }

@@ -19,7 +19,6 @@ namespace Cyvofen.Tests;
 // stubs/licence, which always refuses; then the gate's rules and the certificate check.
 public sealed class LicenceTests
 {
-    private static readonly string Opened = Path.Combine(TestData.Root, "opened.txt");
     private static readonly string Updates = Path.Combine(TestData.Root, "updates.json");
 
     // A second stand-in whose link codes expire after 3 s and whose update data the tests write.
@@ -49,19 +48,8 @@ public sealed class LicenceTests
         return new MainWindowViewModel(database, new PlaylistService(database, credentials), credentials, gate);
     }
 
-    // The browser is a recording xdg-open put first on PATH while the action runs.
-    private static async Task OpensInBrowserAsync(Action action, string url)
-    {
-        var bin = Path.Combine(TestData.Root, "licence-bin");
-        Directory.CreateDirectory(bin);
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{Opened}'\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try { action(); }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
-        await StandIns.Until(() => File.Exists(Opened) && File.ReadAllLines(Opened).Contains(url));
-    }
+    private static async Task OpensInBrowserAsync(Action action, string url) =>
+        Assert.Contains(url, await StandIns.WithBrowser(StandIns.Recorder, file => { action(); return StandIns.Opened(file, 1); }));
 
     private static async Task ToCodeAsync(LicenceViewModel model, string email = "viewer@example.com")
     {

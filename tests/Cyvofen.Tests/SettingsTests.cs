@@ -183,19 +183,8 @@ public sealed class SettingsTests : IDisposable
         Assert.Empty(Directory.GetFiles(artwork));
 
         // The folder is handed to the desktop's opener (xdg-open here).
-        var bin = Directory.CreateTempSubdirectory().FullName;
-        var opened = Path.Combine(bin, "opened");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\nprintf %s \"$1\" > '{opened}'\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);  // CA1416: the tests run on Linux
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
-        {
-            page.OpenFolderCommand.Execute(null);
-            await StandIns.Until(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0);
-        }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
-        Assert.Equal(page.DataPath, File.ReadAllText(opened));
+        var opened = await StandIns.WithBrowser(StandIns.Recorder, file => { page.OpenFolderCommand.Execute(null); return StandIns.Opened(file, 1); });
+        Assert.Equal([page.DataPath], opened);
         Assert.DoesNotContain(shell.Toasts, t => t.IsError);
     }
 

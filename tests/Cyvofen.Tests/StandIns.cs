@@ -78,6 +78,27 @@ internal static class StandIns
         return new Imported(database, playlists, credentials, id, url);
     }
 
+    // The user's browser: an xdg-open put first on PATH while `run` runs; the recorder appends each URL to the file it is given.
+    public const string Recorder = "#!/bin/sh\necho \"$1\" >> \"$OUT\"\n";
+
+    public static async Task<T> WithBrowser<T>(string script, Func<string, Task<T>> run)
+    {
+        var folder = Directory.CreateTempSubdirectory("browser").FullName;
+        var browser = Path.Combine(folder, "xdg-open");
+        File.WriteAllText(browser, script.Replace("$OUT", Path.Combine(folder, "opened")));
+        File.SetUnixFileMode(browser, (UnixFileMode)0b111_101_101);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+        try { return await run(Path.Combine(folder, "opened")); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
+    public static async Task<string[]> Opened(string file, int count)
+    {
+        await Until(() => File.Exists(file) && File.ReadAllLines(file).Length >= count);
+        return File.ReadAllLines(file);
+    }
+
     public static async Task Until(Func<bool> condition, TimeSpan? timeout = null)
     {
         var deadline = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
