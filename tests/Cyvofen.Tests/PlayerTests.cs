@@ -14,7 +14,7 @@ namespace Cyvofen.Tests;
 // VlcPlayerService (LibVLC from Debian, its own video window under Xvfb).
 public sealed class PlayerTests
 {
-    private static async Task<(Imported Imported, MainWindowViewModel Shell)> ShellAsync(bool unlocked = true)
+    internal static async Task<(Imported Imported, MainWindowViewModel Shell)> ShellAsync(bool unlocked = true)
     {
         var imported = await StandIns.ImportAsync();
         var shell = new MainWindowViewModel(imported.Database, imported.Playlists, imported.Credentials);
@@ -30,7 +30,7 @@ public sealed class PlayerTests
         imported.Database.Page(imported.Id, kind, null, "", 0, 100);
 
     // The video view marks the surface ready once its native window exists; here VLC opens its own.
-    private static async Task<MediaPlayer> PlayingAsync(MainWindowViewModel shell, string? providerId = null)
+    internal static async Task<MediaPlayer> PlayingAsync(MainWindowViewModel shell, string? providerId = null)
     {
         await StandIns.Until(() => shell.ActivePlayerSurface is not null);
         shell.ActivePlayerSurface!.MarkNativeHostReady();
@@ -39,7 +39,7 @@ public sealed class PlayerTests
         return shell.Player!.Player;
     }
 
-    private static Task Key(MainWindowViewModel shell, Key key)
+    internal static Task Key(MainWindowViewModel shell, Key key)
     {
         Assert.True(shell.HandlePlayerKey(key, KeyModifiers.None), key.ToString());
         return Task.Delay(600);
