@@ -230,8 +230,7 @@ public sealed class GuideTests
         database.MarkCompleteGuideImported(id);
         database.UpdateSync(id, "ready", 100);
         database.SelectPlaylist(id);
-        var credentials = new CredentialStore();
-        var shell = new MainWindowViewModel(database, new PlaylistService(database, credentials), credentials);
+        var shell = StandIns.Shell(database);
         shell.Navigate("guide");
         await StandIns.Until(() => shell.Guide.Rows.Count > 0 && !shell.Guide.IsLoading);
         return shell.Guide;

@@ -23,9 +23,7 @@ public sealed class HomeSearchTests
     [AvaloniaFact]
     public void HomeWithoutPlaylistShowsTheSetupThatLeadsToPlaylists()
     {
-        var database = new CyvofenDatabase(TestData.NewDatabasePath());
-        var credentials = new CredentialStore();
-        var shell = new MainWindowViewModel(database, new PlaylistService(database, credentials), credentials);
+        var shell = StandIns.Shell();
 
         Assert.True(shell.Home.ShowSetup);
         Assert.False(shell.Home.ShowDashboard);
@@ -176,8 +174,7 @@ public sealed class HomeSearchTests
         database.InsertContent(id, [.. Enumerable.Range(1, 60).Select(n => new ContentItem { ProviderId = $"{n}", Kind = CatalogueKind.Movie, Title = $"Movie {n:00}", CategoryId = "1" }),
             .. Enumerable.Range(1, 3).Select(n => new ContentItem { ProviderId = $"{n}", Kind = CatalogueKind.Live, Title = $"Movie Channel {n}", CategoryId = "2" })]);
         database.SelectPlaylist(id);
-        var credentials = new CredentialStore();
-        var search = new MainWindowViewModel(database, new PlaylistService(database, credentials), credentials).Search;
+        var search = StandIns.Shell(database).Search;
 
         search.Query = "movie";
         await StandIns.Until(() => search.SearchSections.Count == 2);
@@ -211,17 +208,10 @@ public sealed class YouTubeCollection;
 [Collection(nameof(YouTubeTests))]
 public sealed class YouTubeTests
 {
-    private static MainWindowViewModel Shell()
-    {
-        var database = new CyvofenDatabase(TestData.NewDatabasePath());
-        var credentials = new CredentialStore();
-        return new MainWindowViewModel(database, new PlaylistService(database, credentials), credentials);
-    }
-
     [AvaloniaFact]
     public async Task YouTubePageOpensSearchHomeAndHistoryInTheBrowser()
     {
-        var youtube = Shell().YouTube;
+        var youtube = StandIns.Shell().YouTube;
         var opened = await StandIns.WithBrowser(StandIns.Recorder, async file =>
         {
             youtube.SearchCommand.Execute(null);
@@ -239,7 +229,7 @@ public sealed class YouTubeTests
     [AvaloniaFact]
     public async Task YouTubeSearchWordsAreTrimmedAndEscaped()
     {
-        var youtube = Shell().YouTube;
+        var youtube = StandIns.Shell().YouTube;
         youtube.Query = "  AC/DC & more?#1  ";
         var opened = await StandIns.WithBrowser(StandIns.Recorder, file => { youtube.SearchCommand.Execute(null); return StandIns.Opened(file, 1); });
         Assert.Equal("https://www.youtube.com/results?search_query=AC%2FDC%20%26%20more%3F%231", Assert.Single(opened));
@@ -248,7 +238,7 @@ public sealed class YouTubeTests
     [AvaloniaFact]
     public async Task BrowserThatCannotStartGivesAnErrorToast()
     {
-        var shell = Shell();
+        var shell = StandIns.Shell();
         await StandIns.WithBrowser("#!/nonexistent/interpreter\n", _ => { shell.YouTube.OpenCommand.Execute(null); return Task.FromResult(0); });
         Assert.Contains(shell.Toasts, toast => toast.Kind == ToastKind.Error && toast.Message.StartsWith("Couldn't open your browser"));
     }

@@ -41,12 +41,7 @@ public sealed class LicenceTests
         return model;
     }
 
-    private static MainWindowViewModel Shell(LicenceGate? gate = null)
-    {
-        var database = new CyvofenDatabase(TestData.NewDatabasePath());
-        var credentials = new CredentialStore();
-        return new MainWindowViewModel(database, new PlaylistService(database, credentials), credentials, gate);
-    }
+    private static MainWindowViewModel Shell(LicenceGate? gate = null) => StandIns.Shell(licence: gate);
 
     private static async Task OpensInBrowserAsync(Action action, string url) =>
         Assert.Contains(url, await StandIns.WithBrowser(StandIns.Recorder, file => { action(); return StandIns.Opened(file, 1); }));

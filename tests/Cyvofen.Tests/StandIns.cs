@@ -5,6 +5,7 @@ using Avalonia.Headless;
 using Cyvofen.Tests;
 using Cyvofen.Windows.Data;
 using Cyvofen.Windows.Services;
+using Cyvofen.Windows.ViewModels;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
 
@@ -63,6 +64,14 @@ internal static class StandIns
             catch (HttpRequestException) { }
         }
         throw new TimeoutException($"The {name} stand-in did not start.");
+    }
+
+    // The shell as App joins it, on the given database (a new one by default).
+    public static MainWindowViewModel Shell(CyvofenDatabase? database = null, Cyvofen.Windows.Licensing.LicenceGate? licence = null)
+    {
+        database ??= new CyvofenDatabase(TestData.NewDatabasePath());
+        var credentials = new CredentialStore();
+        return new MainWindowViewModel(database, new PlaylistService(database, credentials), credentials, licence);
     }
 
     // A playlist imported from the provider stand-in into a new database, as the app's PlaylistService does it.
