@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace Cyvofen.Windows.Services;
 
@@ -15,7 +14,7 @@ public sealed class AppSettings : INotifyPropertyChanged
 
     public static AppSettings Current { get; } = Load();
     public event PropertyChangedEventHandler? PropertyChanged;
-    [JsonIgnore] private bool _loading;
+    private bool _loading;
 
     private bool _sidebarCollapsed, _confirmExit = true, _resumePlayback = true, _keepWatchHistory = true, _muted;
     private bool _subtitlesByDefault, _autoPlayNextEpisode = true, _autoRefreshEpg = true, _autoRefreshPlaylist = true;
