@@ -65,6 +65,7 @@ public partial class MainWindow : Window
         _controlsTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(200), DispatcherPriority.Background, (_, _) => UpdatePlaybackControls());
         _controlsTimer.Start();
         AddHandler(KeyDownEvent, HandleKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, HandleEscape, RoutingStrategies.Bubble);
         AddHandler(KeyUpEvent, (_, e) =>
         {
             if (_handledPlaybackKeys.Remove(e.Key))
@@ -234,14 +235,20 @@ public partial class MainWindow : Window
             _handledPlaybackKeys.Add(e.Key);
             e.Handled = true;
         }
-        else if (e.Key == Key.Escape)
+        else if (e.Key == Key.Escape && model.ExitConfirmationVisible)
         {
-            if (model.ExitConfirmationVisible)
-                model.ExitConfirmationVisible = false;
-            else
-                model.RequestExit();
+            model.ExitConfirmationVisible = false;
             e.Handled = true;
         }
+    }
+
+    // Esc asks to quit only when no page used it (to clear a search or close a detail).
+    void HandleEscape(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Escape || DataContext is not MainWindowViewModel { Licence.IsLocked: false, IsPlayerVisible: false } model)
+            return;
+        model.RequestExit();
+        e.Handled = true;
     }
 
     void OpenLocal(string path)

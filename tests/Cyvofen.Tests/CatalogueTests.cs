@@ -100,8 +100,9 @@ public sealed class CatalogueTests
     public async Task LiveDetailOpensOnSelectionAndEscapeClosesIt()
     {
         var (_, shell) = await ShellAsync();
+        var window = await StandIns.WindowAsync(shell);
         var live = await OpenAsync(shell, "live");
-        var window = Show(live, 1400);
+        Settle(window);
         var list = window.GetVisualDescendants().OfType<ListBox>().First(l => l.Name == "ChannelList");
 
         list.SelectedIndex = 1;
@@ -110,6 +111,7 @@ public sealed class CatalogueTests
         Assert.True(list.ContainerFromIndex(1)!.Focus());
         window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         Assert.False(live.IsDetailOpen);
+        Assert.False(shell.ExitConfirmationVisible);
         Assert.Null(list.SelectedItem);
         window.Close();
     }
@@ -185,11 +187,11 @@ public sealed class CatalogueTests
     {
         var (data, shell) = await ShellAsync();
         var movies = await OpenAsync(shell, "movies");
-        var output = Path.Combine(TestData.Root, "external-" + Guid.NewGuid().ToString("N"));
-        var player = output + ".sh";
+        // A quoted path with a space, as the player's own button takes it.
+        var player = Path.Combine(TestData.Root, "my player " + Guid.NewGuid().ToString("N") + ".sh");
         File.WriteAllText(player, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.out\"\n");
         File.SetUnixFileMode(player, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        AppSettings.Current.ExternalPlayer = player + " --fullscreen";
+        AppSettings.Current.ExternalPlayer = $"\"{player}\" --fullscreen";
         try
         {
             Assert.True(movies.CanOpenExternal);
@@ -269,7 +271,8 @@ public sealed class CatalogueTests
         movies.SelectedLanguage = french;
         await StandIns.Until(() => !movies.IsLoading && movies.Items.Count == 3);
 
-        Assert.Equal(["All", "Favourites", "FR | Films"], movies.RailEntries.Select(e => e.Name));
+        Assert.Equal(["All · 3", "Favourites · 0", "FR | Films · 3"], movies.RailEntries.Select(e => $"{e.Name} · {e.CountText}"));
+        Assert.Equal("3 movies", movies.CountText);
         Assert.All(movies.Items, m => Assert.Equal("11", m.CategoryId));
     }
 

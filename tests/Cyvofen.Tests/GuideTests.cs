@@ -143,6 +143,24 @@ public sealed class GuideTests
     }
 
     [AvaloniaFact]
+    public async Task TheCategoryBoxReadsAllChannelsAfterAPlaylistSwitch()
+    {
+        var (imported, shell, guide) = await OpenAsync();
+        var second = await imported.Playlists.AddPlaylistAsync("Second", imported.Url, "demo", "demo");
+        await StandIns.Until(() => imported.Database.GetPlaylist(second)!.SyncState == "ready", TimeSpan.FromMinutes(2));
+        var window = new Window { Content = new GuideView { DataContext = guide } };
+        window.Show();
+        var box = window.GetVisualDescendants().OfType<ComboBox>().Single(c => c.ItemsSource == guide.Categories);
+        Assert.Equal("All channels", ((CategoryRecord)box.SelectedItem!).Name);
+
+        shell.SwitchPlaylistCommand.Execute(shell.PlaylistOptions.Single(o => o.Name == "Second"));
+        await StandIns.Until(() => !guide.IsLoading && guide.Rows.Count > 0);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("All channels", (box.SelectedItem as CategoryRecord)?.Name);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task ABlockInTheViewOpensItsProgrammeAndWatchGoesThroughTheLockedShell()
     {
         var (_, shell, guide) = await OpenAsync();

@@ -166,6 +166,24 @@ public sealed class HomeSearchTests
     }
 
     [AvaloniaFact]
+    public async Task EscapeClearsTheSearchFirstAndOnlyThenAsksToQuit()
+    {
+        var shell = StandIns.Shell();
+        var window = await StandIns.WindowAsync(shell);
+        shell.Navigate("search");
+        shell.Search.Query = "demo";
+        await StandIns.Until(() => window.FocusManager?.GetFocusedElement() is TextBox { Name: "SearchBox" });
+
+        window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        Assert.Equal(("", false), (shell.Search.Query, shell.ExitConfirmationVisible));
+        window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        Assert.True(shell.ExitConfirmationVisible);
+        window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        Assert.False(shell.ExitConfirmationVisible);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task SearchSectionsPreviewShowAllAndLoadMore()
     {
         var database = new CyvofenDatabase(TestData.NewDatabasePath());

@@ -82,6 +82,10 @@ public sealed class SettingsTests : IDisposable
         page.HiddenCategories.Single(o => o.Name == "FR | Sport").IsVisible = false;
         Assert.Equal("4 categories · 3 visible · 1 hidden", page.CategorySummary);
         Assert.DoesNotContain("FR | Sport", await LiveRailAsync(shell));
+        // The page's count is what its list holds.
+        shell.Live.SelectedRailEntry = shell.Live.RailEntries.Single(e => e.IsAll);
+        await StandIns.Until(() => !shell.Live.IsLoading);
+        Assert.Equal(("6", "6 channels", 6), (shell.Live.SelectedRailEntry.CountText, shell.Live.CountText, shell.Live.Items.Count));
 
         page.CheckAllCommand.Execute(null);
         Assert.Empty(await LiveRailAsync(shell));

@@ -74,6 +74,17 @@ internal static class StandIns
         return new MainWindowViewModel(database, new PlaylistService(database, credentials), credentials, licence);
     }
 
+    // The shell in its window, behind the gate through the licence view model's own preview hook once its first check ends.
+    public static async Task<Cyvofen.Windows.MainWindow> WindowAsync(MainWindowViewModel shell)
+    {
+        var window = new Cyvofen.Windows.MainWindow { DataContext = shell };
+        window.Show();
+        await Until(() => !shell.Licence.IsChecking);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs(); // the check's last screen update, which would undo the preview
+        shell.Licence.PreviewScreen(LicenceScreen.None);
+        return window;
+    }
+
     // A playlist imported from the provider stand-in into a new database, as the app's PlaylistService does it.
     public static async Task<Imported> ImportAsync(string user = "demo")
     {

@@ -270,7 +270,8 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
     public bool HasMore { get; private set; }
 
     private string Noun => Kind switch { CatalogueKind.Live => "channels", CatalogueKind.Movie => "movies", _ => "series" };
-    private int TotalCount => Kind switch { CatalogueKind.Live => _shell.Snapshot.LiveCount, CatalogueKind.Movie => _shell.Snapshot.MovieCount, _ => _shell.Snapshot.SeriesCount };
+    // What the list holds: the visible categories, of the chosen language.
+    private int TotalCount => Categories.Where(c => ActiveLanguage is not { } language || c.Language == language).Sum(c => c.ItemCount);
     public string CountText => !string.IsNullOrWhiteSpace(Query)
         ? $"{Items.Count:N0}{(HasMore ? "+" : "")} results"
         : _showFavourites
@@ -443,14 +444,10 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
         try
         {
             RailEntries.Clear();
-            var lang = ActiveLanguage;
-            var allCount = lang != null
-                ? Categories.Where(c => c.Language == lang).Sum(c => c.ItemCount)
-                : TotalCount;
             RailEntries.Add(new CatalogueRailEntry(
                 CatalogueRailKind.All,
                 IsLive ? "All channels" : "All",
-                allCount));
+                TotalCount));
             RailEntries.Add(new CatalogueRailEntry(
                 CatalogueRailKind.Favourites,
                 "Favourites",
@@ -683,7 +680,7 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
             }
             // Split the player command but pass the stream as one literal
             // argument; never concatenate provider strings into a shell.
-            var parts = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var parts = MainWindowViewModel.SplitCommand(command);
             var info = new ProcessStartInfo(parts[0]) { UseShellExecute = false };
             foreach (var part in parts.Skip(1)) info.ArgumentList.Add(part);
             info.ArgumentList.Add(options);

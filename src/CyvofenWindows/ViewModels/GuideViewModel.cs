@@ -127,7 +127,7 @@ public sealed class GuideViewModel : ObservableObject, MainWindowViewModel.IPage
         }
     }
 
-    public CategoryRecord? SelectedCategory { get => _selectedCategory; set { if (value is not null && SetProperty(ref _selectedCategory, value)) RefreshAsync(); } }
+    public CategoryRecord? SelectedCategory { get => _selectedCategory; set { if (SetProperty(ref _selectedCategory, value) && value is not null) RefreshAsync(); } }
 
     public bool IsLoading
     {
