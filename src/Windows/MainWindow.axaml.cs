@@ -110,17 +110,18 @@ public partial class MainWindow : Window
             if (DataContext is MainWindowViewModel model)
                 model.Licence.StartAsync();
             (DataContext as MainWindowViewModel)?.NavigateToStartPage();
-            if (DataContext is MainWindowViewModel automated)
-                TestAutomation.AttachIfRequested(this, automated);
             var argument = Environment.GetCommandLineArgs().Skip(1).FirstOrDefault(File.Exists);
-            if (argument != null && DataContext is MainWindowViewModel starting)
+            if (DataContext is MainWindowViewModel starting)
             {
-                // The licence check has only started here: open the file once the gate unlocks.
+                // The licence check has only started here: show a player preview or open the file once the gate
+                // unlocks (the player's controls are a window of their own, which would stand above the gate).
                 void OpenWhenUnlocked(object? _, System.ComponentModel.PropertyChangedEventArgs e)
                 {
                     if (starting.Licence.IsLocked) return;
                     starting.Licence.PropertyChanged -= OpenWhenUnlocked;
-                    OpenLocal(argument);
+                    TestAutomation.AttachIfRequested(this, starting);
+                    if (argument != null)
+                        OpenLocal(argument);
                 }
                 starting.Licence.PropertyChanged += OpenWhenUnlocked;
                 OpenWhenUnlocked(null, new(nameof(LicenceViewModel.IsLocked)));
@@ -195,7 +196,7 @@ public partial class MainWindow : Window
         WindowState = WindowState == WindowState.FullScreen ? WindowState.Normal : WindowState.FullScreen;
     }
 
-    async void HandleKeyDown(object? sender, KeyEventArgs e)
+    internal async void HandleKeyDown(object? sender, KeyEventArgs e)
     {
         if (DataContext is not MainWindowViewModel model)
             return;

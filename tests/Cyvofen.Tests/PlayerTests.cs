@@ -1,7 +1,11 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Cyvofen.Windows.Models;
 using Cyvofen.Windows.Services;
 using Cyvofen.Windows.ViewModels;
@@ -260,5 +264,93 @@ public sealed class PlayerTests
         Assert.Null(shell.ActivePlayerSurface);
         Assert.False(shell.HandlePlayerKey(Avalonia.Input.Key.Space, KeyModifiers.None));
         shell.Dispose();
+    }
+}
+
+// The player's controls as the video view shows them: a window of its own, owned by the main window. A preview named
+// at start (an environment variable) runs alone.
+[CollectionDefinition(nameof(PlayerWindowTests), DisableParallelization = true)]
+public sealed class PlayerWindowCollection;
+
+[Collection(nameof(PlayerWindowTests))]
+public sealed class PlayerWindowTests
+{
+    private static (Window Window, Cyvofen.Windows.Views.PlayerOverlayView Overlay) Controls(Window main)
+    {
+        Dispatcher.UIThread.RunJobs();
+        var window = Assert.Single(main.OwnedWindows);
+        return (window, window.GetVisualDescendants().OfType<Cyvofen.Windows.Views.PlayerOverlayView>().Single());
+    }
+
+    [AvaloniaFact]
+    public async Task APreviewNamedAtStartShowsItsControlsOnceTheGateOpens()
+    {
+        Environment.SetEnvironmentVariable("CYVOFEN_PLAYER_PREVIEW", "upnext");
+        try
+        {
+            var shell = StandIns.Shell();
+            var main = new Cyvofen.Windows.MainWindow { DataContext = shell };
+            main.Show();
+            await StandIns.Until(() => !shell.Licence.IsChecking);
+            Dispatcher.UIThread.RunJobs();
+            // The gate stays above: nothing of the player stands over it.
+            Assert.True(shell.Licence.IsLocked);
+            Assert.Null(shell.ActivePlayerSurface);
+            Assert.Empty(main.OwnedWindows);
+
+            shell.Licence.PreviewScreen(LicenceScreen.None);
+            var (_, overlay) = Controls(main);
+            Assert.Contains("S01 E04 · Winter Is Coming Again",
+                overlay.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
+            main.Close();
+        }
+        finally { Environment.SetEnvironmentVariable("CYVOFEN_PLAYER_PREVIEW", null); }
+    }
+
+    [AvaloniaFact]
+    public async Task TheControlsWindowTakesEachTapDoubleTapAndKeyOnce()
+    {
+        var shell = StandIns.Shell();
+        var main = await StandIns.WindowAsync(shell);
+        shell.ApplyPlayerPreview("picker");
+        var (window, overlay) = Controls(main);
+        // A click on the video as the mouse gives it, with its count (the headless mouse counts by a clock a busy machine outruns).
+        var (mouse, time, centre) = (new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true), 0UL, overlay.HitLayer.Bounds.Center);
+        void Click(int count)
+        {
+            mouse.Capture(overlay.HitLayer);
+            overlay.HitLayer.RaiseEvent(new PointerPressedEventArgs(overlay.HitLayer, mouse, window, centre, ++time,
+                new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None, count));
+            overlay.HitLayer.RaiseEvent(new PointerReleasedEventArgs(overlay.HitLayer, mouse, window, centre, ++time,
+                new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
+        }
+
+        // The video view raises each of its window's pointer events again; a tap on the video closes the open menu only.
+        Click(1);
+        await Task.Delay(600);
+        Assert.Equal((false, false), (shell.IsPlayerTrackPickerOpen, shell.IsPlayerPaused));
+        Click(1); Click(2);
+        Assert.True(shell.IsPlayerFullscreen);
+        Click(1); Click(2);
+        Assert.False(shell.IsPlayerFullscreen);
+        await Task.Delay(600);
+        Assert.False(shell.IsPlayerPaused);
+
+        // With nothing focused a key is raised on the controls' window alone.
+        window.FocusManager?.ClearFocus();
+        window.KeyPressQwerty(PhysicalKey.I, RawInputModifiers.None);
+        Assert.True(shell.IsPlayerInfoOpen);
+
+        // A key the player leaves goes to the main window. The program finds it through the application's lifetime, which
+        // the headless platform has not: the controls are attached once more, now that their window has its owner.
+        var video = main.GetVisualDescendants().OfType<LibVLCSharp.Avalonia.VideoView>().Single();
+        var controls = video.Content;
+        video.Content = null;
+        video.Content = controls;
+        var handled = false;
+        window.AddHandler(InputElement.KeyDownEvent, (_, e) => handled = e.Handled, RoutingStrategies.Bubble, handledEventsToo: true);
+        window.KeyPressQwerty(PhysicalKey.O, RawInputModifiers.Control);
+        Assert.True(handled);
+        main.Close();
     }
 }

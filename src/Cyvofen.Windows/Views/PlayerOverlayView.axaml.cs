@@ -23,6 +23,7 @@ public partial class PlayerOverlayView : UserControl
     private DispatcherTimer? _tapTimer;
     private Point? _lastPointer;
     private DateTime _lastDoubleTap = DateTime.MinValue;
+    private (RoutedEvent? Event, ulong Timestamp) _lastTap;
 
     public PlayerOverlayView()
     {
@@ -36,6 +37,8 @@ public partial class PlayerOverlayView : UserControl
         AttachedToVisualTree += (_, _) =>
         {
             _overlayWindow = TopLevel.GetTopLevel(this) as Window;
+            _overlayWindow?.AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+            _overlayWindow?.AddHandler(InputElement.KeyUpEvent, OnKeyUp, RoutingStrategies.Tunnel);
             _owner = (_overlayWindow?.Owner as MainWindow)
                      ?? (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow as MainWindow;
             _geometryTimer.Start();
@@ -46,6 +49,8 @@ public partial class PlayerOverlayView : UserControl
             _geometryTimer.Stop();
             _tapTimer?.Stop();
             _owner = null;
+            _overlayWindow?.RemoveHandler(InputElement.KeyDownEvent, OnKeyDown);
+            _overlayWindow?.RemoveHandler(InputElement.KeyUpEvent, OnKeyUp);
             _overlayWindow = null;
         };
 
@@ -53,8 +58,9 @@ public partial class PlayerOverlayView : UserControl
         SizeChanged += (_, e) => _shell?.SetPlayerViewport(e.NewSize.Width, e.NewSize.Height);
 
         // Tunnel-phase keyboard routing: this overlay is a separate window, so key
-        // bindings on the parent never see these events.
-        AddHandler(InputElement.KeyDownEvent, (_, e) =>
+        // bindings on the parent never see these events, and with nothing in it
+        // focused they are raised on that window alone.
+        void OnKeyDown(object? sender, KeyEventArgs e)
         {
             if (_shell is not { IsPlayerVisible: true })
             {
@@ -68,20 +74,22 @@ public partial class PlayerOverlayView : UserControl
 
             if (!_shell.HandlePlayerKey(e.Key, e.KeyModifiers))
             {
+                // A key the player leaves (Ctrl+O) goes to the main window, as it would without this window.
+                _owner?.HandleKeyDown(sender, e);
                 return;
             }
 
             _handledKeys.Add(e.Key);
             e.Handled = true;
-        }, RoutingStrategies.Tunnel, handledEventsToo: false);
+        }
 
-        AddHandler(InputElement.KeyUpEvent, (_, e) =>
+        void OnKeyUp(object? sender, KeyEventArgs e)
         {
             if (_handledKeys.Remove(e.Key))
             {
                 e.Handled = true;
             }
-        }, RoutingStrategies.Tunnel, handledEventsToo: false);
+        }
 
         // Only actual movement counts. Pointer-entered also fires when the overlay
         // appears under the cursor and when tapping an app button raises the overlay.
@@ -119,9 +127,9 @@ public partial class PlayerOverlayView : UserControl
         };
 
         // Single tap toggles play; a second tap within the window is fullscreen instead.
-        HitLayer.Tapped += (_, _) =>
+        HitLayer.Tapped += (_, e) =>
         {
-            if (_shell is null)
+            if (_shell is null || !IsNewTap(e))
             {
                 return;
             }
@@ -138,8 +146,13 @@ public partial class PlayerOverlayView : UserControl
             _tapTimer.Stop();
             _tapTimer.Start();
         };
-        HitLayer.DoubleTapped += (_, _) =>
+        HitLayer.DoubleTapped += (_, e) =>
         {
+            if (!IsNewTap(e))
+            {
+                return;
+            }
+
             _lastDoubleTap = DateTime.UtcNow;
             _tapTimer?.Stop();
             _shell?.PlayerFullscreenCommand.Execute(null);
@@ -153,6 +166,19 @@ public partial class PlayerOverlayView : UserControl
 
         SeekBar.ValueCommitted += (_, fraction) => _shell?.SeekToFraction(fraction);
         VolumeBar.ValueCommitted += (_, fraction) => _shell?.SetVolume((int)Math.Round(fraction * 100), false);
+    }
+
+    // The video view raises the floating window's pointer events once more, so each
+    // gesture arrives twice with the same pointer event behind it.
+    private bool IsNewTap(TappedEventArgs e)
+    {
+        if (_lastTap == (e.RoutedEvent, e.Timestamp))
+        {
+            return false;
+        }
+
+        _lastTap = (e.RoutedEvent, e.Timestamp);
+        return true;
     }
 
     private void OnSingleTap(object? sender, EventArgs e)

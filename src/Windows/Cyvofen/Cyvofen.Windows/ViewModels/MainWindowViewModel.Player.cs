@@ -1301,6 +1301,12 @@ public sealed partial class MainWindowViewModel
         var settings = AppSettings.Current;
         _positionTimer.Stop();
         IsPlayerVisible = true;
+        // The overlay is drawn by the player surface's video view, as for a real stream.
+        if (_activePlayerSurface is null && GetPlayer() is { } player)
+        {
+            _activePlayerSurface = new PlayerSurfaceViewModel(player.Player, this);
+            Raise(nameof(ActivePlayerSurface));
+        }
         PlayerControlsVisible = true;
         _playerStartupError = null;
         CloseMenu();
