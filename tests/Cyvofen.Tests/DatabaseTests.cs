@@ -51,6 +51,7 @@ public sealed class DatabaseTests
 
         Assert.Equal(["Movie 12"], database.PageCatalogue(id, CatalogueKind.Movie, null, " movie 12 ", 0, 20).Select(i => i.Title));
         Assert.Equal(["100% Pure"], database.PageCatalogue(id, CatalogueKind.Movie, null, "%", 0, 20).Select(i => i.Title));
+        Assert.Equal(20, database.PageCatalogue(id, CatalogueKind.Movie, null, null, 0, 20).Count);
         Assert.Empty(database.PageCatalogue(id, CatalogueKind.Live, null, "", 0, 20));
     }
 }

@@ -256,6 +256,42 @@ public sealed class PlayerTests
     }
 
     [AvaloniaFact]
+    public async Task EachRecoveredDropOfALiveStreamGetsItsRetriesAgain()
+    {
+        var (imported, shell) = await ShellAsync();
+        var upstream = $"{imported.Url}/live/demo/demo/{Item(imported, CatalogueKind.Live, "Demo News").ProviderId}.ts";
+        // The channel through a relay whose connection drops after eight seconds, every time.
+        var port = StandIns.FreePort();
+        using var relay = new System.Net.HttpListener();
+        relay.Prefixes.Add($"http://127.0.0.1:{port}/");
+        relay.Start();
+        var requests = 0;
+        _ = Task.Run(async () =>
+        {
+            using var http = new HttpClient();
+            while (relay.IsListening)
+            {
+                var context = await relay.GetContextAsync();
+                Interlocked.Increment(ref requests);
+                _ = Task.Run(async () =>
+                {
+                    using var drop = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+                    context.Response.SendChunked = true;
+                    try { await (await http.GetStreamAsync(upstream, drop.Token)).CopyToAsync(context.Response.OutputStream, drop.Token); }
+                    catch (OperationCanceledException) { }
+                    context.Response.Close();
+                });
+            }
+        });
+        shell.OpenTarget(new PlaybackTarget($"http://127.0.0.1:{port}/news.ts", "Demo News", CatalogueKind.Live, "relay", "ts"));
+        await PlayingAsync(shell);
+        await StandIns.Until(() => requests >= 5 || shell.HasPlayerError, TimeSpan.FromSeconds(90));
+        Assert.False(shell.HasPlayerError, shell.PlayerError);
+        await StandIns.Until(() => shell.Player!.Player.IsPlaying);
+        shell.Dispose();
+    }
+
+    [AvaloniaFact]
     public async Task NothingPlaysWhileTheLicenceGateIsLocked()
     {
         var (imported, shell) = await ShellAsync(unlocked: false);

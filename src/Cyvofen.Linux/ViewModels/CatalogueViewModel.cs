@@ -271,7 +271,7 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
 
     private string Noun => Kind switch { CatalogueKind.Live => "channels", CatalogueKind.Movie => "movies", _ => "series" };
     // What the list holds: the visible categories, of the chosen language.
-    private int TotalCount => Categories.Where(c => ActiveLanguage is not { } language || c.Language == language).Sum(c => c.ItemCount);
+    private int TotalCount => Categories.Where(c => ActiveLanguage is not { } language || (c.Language ?? "en") == language).Sum(c => c.ItemCount);
     public string CountText => !string.IsNullOrWhiteSpace(Query)
         ? $"{Items.Count:N0}{(HasMore ? "+" : "")} results"
         : _showFavourites
@@ -359,8 +359,8 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
             Raise(nameof(SelectedLanguage));
             var language = value.Key;
             // Keep the current category only if it exists in the chosen language.
-            if (!_showFavourites && _selectedCategory is { } current && language.Length > 0 && current.Language != language)
-                _selectedCategory = IsLive ? Categories.FirstOrDefault(c => c.Language == language) : null;
+            if (!_showFavourites && _selectedCategory is { } current && language.Length > 0 && (current.Language ?? "en") != language)
+                _selectedCategory = IsLive ? Categories.FirstOrDefault(c => (c.Language ?? "en") == language) : null;
             RebuildRail();
             Raise(nameof(SelectedCategory));
             LoadPageAsync(0);
@@ -418,8 +418,8 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
             }
 
             RebuildLanguageOptions(languageGroups);
-            if (ActiveLanguage is { } lang && _selectedCategory is { } cur && cur.Language != lang)
-                _selectedCategory = IsLive ? Categories.FirstOrDefault(c => c.Language == lang) : null;
+            if (ActiveLanguage is { } lang && _selectedCategory is { } cur && (cur.Language ?? "en") != lang)
+                _selectedCategory = IsLive ? Categories.FirstOrDefault(c => (c.Language ?? "en") == lang) : null;
             _categoryEntries.Clear();
             foreach (var c in Categories)
                 _categoryEntries.Add(new CatalogueRailEntry(CatalogueRailKind.Category, c.Name.Trim(), c.ItemCount, c));
@@ -459,7 +459,7 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
                 if (filter.Length == 0
                     || entry.Name.Contains(filter, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (language != null && entry.Category?.Language != language) continue;
+                    if (language != null && (entry.Category?.Language ?? "en") != language) continue;
                     RailEntries.Add(entry);
                 }
             }

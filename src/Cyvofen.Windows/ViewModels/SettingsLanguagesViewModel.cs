@@ -88,6 +88,7 @@ public sealed class SettingsLanguagesViewModel : ObservableObject
             foreach (var row in Rows) _database.SetLanguageHidden(playlist, row.Group.Key, !visible);
         }
         Raise(nameof(Summary));
+        _shell.Home.Invalidate();
         _shell.Notify(visible ? "All languages are shown." : "All languages hidden.", ToastKind.Success);
     }
 
@@ -100,6 +101,7 @@ public sealed class SettingsLanguagesViewModel : ObservableObject
             _database.SetLanguageHidden(playlist, row.Group.Key, !ReferenceEquals(row, only));
         }
         Raise(nameof(Summary));
+        _shell.Home.Invalidate();
         _shell.Notify($"Only {only.Name} categories are shown now. Turn others back on any time.", ToastKind.Success);
     }
 

@@ -4,8 +4,4 @@ namespace Cyvofen.Windows.Views;
 
 public partial class PlaylistsView : UserControl
 {
-    public PlaylistsView()
-    {
-        InitializeComponent();
-    }
 }

@@ -106,6 +106,7 @@ public sealed class SettingsLanguagesViewModel : ObservableObject
             }
         }
         Raise(nameof(Summary));
+        _shell.Home.Invalidate();
         _shell.Notify(visible ? "All languages are shown." : "All languages hidden.", ToastKind.Success);
     }
 
@@ -121,6 +122,7 @@ public sealed class SettingsLanguagesViewModel : ObservableObject
             _database.SetLanguageHidden(playlist, row.Group.Key, !ReferenceEquals(row, only));
         }
         Raise(nameof(Summary));
+        _shell.Home.Invalidate();
         _shell.Notify($"Only {only.Name} categories are shown now. Turn others back on any time.", ToastKind.Success);
     }
 

@@ -37,7 +37,7 @@ public sealed class CyvofenDatabase
         if (playlistId is not {} pid) return [];
         limit = Math.Clamp(limit, 1, 60);
         EnsureCatalogueIndex();
-        query = query.Trim();
+        query = query?.Trim() ?? "";
         var live = kind == CatalogueKind.Live;
         using var db = Open();
         using var cmd = db.CreateCommand();

@@ -411,6 +411,7 @@ public sealed class VlcPlayerService : IDisposable
                     if (Player.IsPlaying)
                     {
                         RecoveryStatus = "";
+                        _retryCount = 0;
                         return;
                     }
                 }
