@@ -277,7 +277,11 @@ public sealed class PlayerTests
                 {
                     using var drop = new CancellationTokenSource(TimeSpan.FromSeconds(8));
                     context.Response.SendChunked = true;
-                    try { await (await http.GetStreamAsync(upstream, drop.Token)).CopyToAsync(context.Response.OutputStream, drop.Token); }
+                    try
+                    {
+                        using var source = await http.GetStreamAsync(upstream, drop.Token);
+                        await source.CopyToAsync(context.Response.OutputStream, drop.Token);
+                    }
                     catch (OperationCanceledException) { }
                     context.Response.Close();
                 });
