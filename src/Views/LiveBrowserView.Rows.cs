@@ -11,13 +11,13 @@ public partial class LiveBrowserView
     private static class XamlClosure_8
     {
         // The channel row of the list.
-        public static object Build_1(IServiceProvider? _) => Fragment("ValmeRio.Windows/Views/LiveBrowserView.axaml");
+        public static object Build_1(IServiceProvider? _) => Fragment("Views/LiveBrowserView.ChannelRow.axaml");
 
         // The panel of the tile grid's rows.
         public static object Build_2(IServiceProvider? _) => new VirtualizingStackPanel();
 
         // A row of channel tiles.
-        public static object Build_3(IServiceProvider? _) => Fragment("Cyvofen/Views/LiveBrowserView.axaml");
+        public static object Build_3(IServiceProvider? _) => Fragment("Views/LiveBrowserView.TileRow.axaml");
 
         // The fragment's content without its UserControl, so that $parent[UserControl] finds the page.
         private static Control Fragment(string path)

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Cyvofen.Windows.Views;
-
-public partial class LiveBrowserView : UserControl
-{
-}
