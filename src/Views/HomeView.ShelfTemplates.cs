@@ -11,9 +11,9 @@ namespace Cyvofen.Windows.Views;
 
 public partial class HomeView : UserControl
 {
-    private partial class XamlClosure_6
+    private partial class ShelfTemplates
     {
-        public static object Build_12(IServiceProvider serviceProvider)
+        public static Control BuildContinueCard()
         {
             var button = new Button();
             button.Classes.Add("card");
@@ -100,7 +100,7 @@ public partial class HomeView : UserControl
             return button;
         }
 
-        public static object Build_13(IServiceProvider serviceProvider)
+        public static Panel BuildShelfPanel()
         {
             var panel = new StackPanel();
             panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
@@ -108,7 +108,7 @@ public partial class HomeView : UserControl
             return panel;
         }
 
-        public static object Build_14(IServiceProvider serviceProvider)
+        public static Control BuildChannelTile()
         {
             var button = new Button();
             button.Classes.Add("card");

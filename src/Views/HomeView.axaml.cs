@@ -20,9 +20,9 @@ namespace Cyvofen.Windows.Views
         {
             InitializeComponent();
             AddViewResources();
-            ContinueList.ItemTemplate = new FuncDataTemplate<HomeCard>((_, _) => (Control)XamlClosure_6.Build_12(null!));
-            ContinueList.ItemsPanel = ChannelList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_6.Build_13(null!));
-            ChannelList.ItemTemplate = new FuncDataTemplate<HomeTile>((_, _) => (Control)XamlClosure_6.Build_14(null!));
+            ContinueList.ItemTemplate = new FuncDataTemplate<HomeCard>((_, _) => ShelfTemplates.BuildContinueCard());
+            ContinueList.ItemsPanel = ChannelList.ItemsPanel = new FuncTemplate<Panel?>(() => ShelfTemplates.BuildShelfPanel());
+            ChannelList.ItemTemplate = new FuncDataTemplate<HomeTile>((_, _) => ShelfTemplates.BuildChannelTile());
             MediaList.ItemTemplate = CreateMediaCardTemplate();
             MediaList.ItemsPanel = CreateShelfPanel();
         }

@@ -18,7 +18,7 @@ public partial class LiveBrowserView : UserControl
 {
     private static object? FindAppResource(string key) => Application.Current?.FindResource(key);
 
-    private static void Populate(IServiceProvider serviceProvider, LiveBrowserView view)
+    private static void Populate(LiveBrowserView view)
     {
         view.Focusable = true;
 
@@ -186,7 +186,7 @@ public partial class LiveBrowserView : UserControl
             BorderThickness = new Thickness(0),
             Padding = new Thickness(0, 0, 32, 24),
             [ScrollViewer.HorizontalScrollBarVisibilityProperty] = ScrollBarVisibility.Disabled,
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_8.Build_1(serviceProvider)),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => RowTemplates.BuildChannelRow()),
         };
 
         var tileList = new CatalogueListBox
@@ -211,8 +211,8 @@ public partial class LiveBrowserView : UserControl
         {
             Setters = { new Setter(ContentPresenter.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)) }
         });
-        tileList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_8.Build_2(serviceProvider));
-        tileList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_8.Build_3(serviceProvider));
+        tileList.ItemsPanel = new FuncTemplate<Panel?>(() => RowTemplates.BuildTileRowsPanel());
+        tileList.ItemTemplate = new FuncDataTemplate<object>((_, _) => RowTemplates.BuildTileRow());
 
         var body = new Grid
         {

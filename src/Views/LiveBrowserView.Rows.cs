@@ -6,18 +6,18 @@ namespace Cyvofen.Windows.Views;
 // The Live TV page is built in code by Populate; its rows come from two XAML fragments.
 public partial class LiveBrowserView
 {
-    private void InitializeComponent() => Populate(null!, this);
+    private void InitializeComponent() => Populate(this);
 
-    private static class XamlClosure_8
+    private static class RowTemplates
     {
         // The channel row of the list.
-        public static object Build_1(IServiceProvider? _) => Fragment("Views/LiveBrowserView.ChannelRow.axaml");
+        public static Control BuildChannelRow() => Fragment("Views/LiveBrowserView.ChannelRow.axaml");
 
         // The panel of the tile grid's rows.
-        public static object Build_2(IServiceProvider? _) => new VirtualizingStackPanel();
+        public static Panel BuildTileRowsPanel() => new VirtualizingStackPanel();
 
         // A row of channel tiles.
-        public static object Build_3(IServiceProvider? _) => Fragment("Views/LiveBrowserView.TileRow.axaml");
+        public static Control BuildTileRow() => Fragment("Views/LiveBrowserView.TileRow.axaml");
 
         // The fragment's content without its UserControl, so that $parent[UserControl] finds the page.
         private static Control Fragment(string path)
