@@ -27,7 +27,7 @@ public partial class MainWindow : Window
     DateTime _lastControlsActivity = DateTime.UtcNow;
     bool _closeApproved;
     readonly DispatcherTimer _controlsTimer;
-    (PixelPoint Position, uint Ignored)? _lastPointer;
+    (PixelPoint Position, uint Buttons)? _lastPointer;
     bool _wasPlaying;
     PixelPoint? _lastAvaloniaPointer;
 
@@ -178,8 +178,8 @@ public partial class MainWindow : Window
                 var bounds = new Rect(Bounds.Size);
                 var position = this.PointToClient(pointer.Value.Position);
                 if (bounds.Contains(position) && (_lastPointer is null
-                    || pointer.Value.Position != _lastPointer.Value.Position || pointer.Value.Ignored != _lastPointer.Value.Ignored
-                    || pointer.Value.Ignored != 0))
+                    || pointer.Value.Position != _lastPointer.Value.Position || pointer.Value.Buttons != _lastPointer.Value.Buttons
+                    || pointer.Value.Buttons != 0))
                 {
                     ShowPlaybackControls();
                 }

@@ -8,7 +8,7 @@ internal sealed class PointerMonitor : IDisposable
     [StructLayout(LayoutKind.Sequential)] private struct Point { public int X; public int Y; }
     [DllImport("user32.dll")] private static extern bool GetCursorPos(out Point point);
     [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int key);
-    public (PixelPoint Position, uint Ignored)? Read()
+    public (PixelPoint Position, uint Buttons)? Read()
     {
         if (!OperatingSystem.IsWindows() || !GetCursorPos(out var point)) return null;
         uint buttons = 0;
