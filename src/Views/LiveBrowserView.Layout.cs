@@ -182,7 +182,7 @@ public partial class LiveBrowserView : UserControl
             Classes = { "channels" },
             [!ItemsControl.ItemsSourceProperty] = new Binding("Items"),
             [!Visual.IsVisibleProperty] = new Binding("IsList"),
-            Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+            Background = new ImmutableSolidColorBrush(Colors.Transparent),
             BorderThickness = new Thickness(0),
             Padding = new Thickness(0, 0, 32, 24),
             [ScrollViewer.HorizontalScrollBarVisibilityProperty] = ScrollBarVisibility.Disabled,
@@ -195,7 +195,7 @@ public partial class LiveBrowserView : UserControl
             Classes = { "tiles" },
             [!ItemsControl.ItemsSourceProperty] = new Binding("GridRows"),
             [!Visual.IsVisibleProperty] = new Binding("IsGrid"),
-            Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+            Background = new ImmutableSolidColorBrush(Colors.Transparent),
             BorderThickness = new Thickness(0),
             Padding = new Thickness(4, 4, 36, 24),
             [ScrollViewer.HorizontalScrollBarVisibilityProperty] = ScrollBarVisibility.Disabled,
@@ -209,7 +209,7 @@ public partial class LiveBrowserView : UserControl
             x.OfType<ListBox>().Class("tiles").Descendant().OfType<ListBoxItem>().Class(":selected")
                 .Template().OfType<ContentPresenter>().Name("PART_ContentPresenter")))
         {
-            Setters = { new Setter(ContentPresenter.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)) }
+            Setters = { new Setter(ContentPresenter.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent)) }
         });
         tileList.ItemsPanel = new FuncTemplate<Panel?>(() => RowTemplates.BuildTileRowsPanel());
         tileList.ItemTemplate = new FuncDataTemplate<object>((_, _) => RowTemplates.BuildTileRow());
