@@ -25,7 +25,7 @@ public sealed class TimelineScrollViewer : ScrollViewer
     protected override void OnPointerPressed(PointerPressedEventArgs e)
     {
         // Presses inside a button are left to the button; no capture-pan.
-        if (e.Source is Visual v && Avalonia.VisualTree.VisualExtensions.GetVisualAncestors(v).OfType<Button>().Any())
+        if (e.Source is Visual v && v.GetVisualAncestors().OfType<Button>().Any())
         {
             base.OnPointerPressed(e);
             return;
