@@ -246,7 +246,7 @@ public sealed class VlcPlayerService : IDisposable
             }
 
             var stats = media.Statistics;
-            double inputBits = stats.InputBitrate * 8000.0; // kb/s to bit/s
+            double inputKbps = stats.InputBitrate * 8000.0; // to kb/s
             int lostAudio = stats.LostAudioBuffers;
             int decodedFrames = stats.DecodedVideo;
             int lostPictures = stats.LostPictures;
@@ -265,7 +265,7 @@ public sealed class VlcPlayerService : IDisposable
 
             return new PlayerStreamInfo(width, height, videoCodec, rate, (int)(videoBitrate / 1000),
                 audioCodec, channels, sampleRate, (int)(audioBitrate / 1000), language,
-                inputBits, lostAudio, decodedFrames, lostPictures, server,
+                inputKbps, lostAudio, decodedFrames, lostPictures, server,
                 Player.Length <= 0 ? "live" : null);
         }
         catch (Exception)

@@ -344,11 +344,11 @@ public sealed partial class MainWindowViewModel
     {
         var player = GetPlayer();
         if (player is null) return;
-        var wasPausing = PlayerShowsPause;
+        var pausing = PlayerShowsPause;
         player.TogglePause();
-        _hud = _hud with { State = wasPausing ? VLCState.Paused : VLCState.Playing };
+        _hud = _hud with { State = pausing ? VLCState.Paused : VLCState.Playing };
         RaiseTransportState();
-        Flash(wasPausing ? PauseIcon : PlayIcon, wasPausing ? "Paused" : "Play", default);
+        Flash(pausing ? PauseIcon : PlayIcon, pausing ? "Paused" : "Play", default);
     }
 
     public void SeekBy(int seconds)

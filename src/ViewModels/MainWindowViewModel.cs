@@ -576,8 +576,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         try
         {
-            var reused = _playerStopTask;
-            if (reused is not null) await reused;
+            var stopTask = _playerStopTask;
+            if (stopTask is not null) await stopTask;
             _playerStopTask = null;
             var player = _player ?? await (_playerInitialization ??= Task.Run(() => new VlcPlayerService()));
             PlayerSurfaceViewModel? surface = null;
