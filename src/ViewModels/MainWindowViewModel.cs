@@ -125,7 +125,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ToggleSidebarCommand = new RelayCommand(_ => IsSidebarCollapsed = !IsSidebarCollapsed);
         SwitchPlaylistCommand = new RelayCommand(parameter =>
         {
-            if (parameter as PlaylistOption is { } option) parameter = option.Record;
+            if (parameter is PlaylistOption option) parameter = option.Record;
             if (parameter is not PlaylistRecord playlist || playlist.Id == ActivePlaylistId) return;
             if (playlist.SyncState == "queued")
             {
