@@ -348,7 +348,7 @@ public sealed partial class MainWindowViewModel
         player.TogglePause();
         _hud = _hud with { State = pausing ? VLCState.Paused : VLCState.Playing };
         RaiseTransportState();
-        Flash(pausing ? PauseIcon : PlayIcon, pausing ? "Paused" : "Play", default);
+        Flash(pausing ? PauseIcon : PlayIcon, pausing ? "Paused" : "Play");
     }
 
     public void SeekBy(int seconds)
@@ -364,7 +364,7 @@ public sealed partial class MainWindowViewModel
         Raise(nameof(PlayerCurrentTimeText));
         Raise(nameof(PlayerRemainingText));
         Flash(seconds < 0 ? SeekBackIcon : SeekForwardIcon,
-            (seconds < 0 ? "−" : "+") + Math.Abs(seconds) + " s", default);
+            (seconds < 0 ? "−" : "+") + Math.Abs(seconds) + " s");
     }
 
     // Digits 0–9 jump to that tenth of the programme. Meaningless on a live
@@ -373,7 +373,7 @@ public sealed partial class MainWindowViewModel
     {
         if (!IsPlayerSeekable) return;
         SeekToFraction(tenths / 10.0);
-        Flash(SeekForwardIcon, $"{tenths * 10}%", default);
+        Flash(SeekForwardIcon, $"{tenths * 10}%");
     }
 
     // -- Live channel zapping and episode chaining ---------------------------
@@ -620,7 +620,7 @@ public sealed partial class MainWindowViewModel
         {
             if (kind is PlayerMenuKind.Audio or PlayerMenuKind.Subtitles)
                 Flash(InfoFlashIcon, kind == PlayerMenuKind.Audio ? "No alternative audio tracks"
-                    : "No subtitles available", null);
+                    : "No subtitles available");
             return;
         }
         _menuKind = kind;
@@ -699,7 +699,7 @@ public sealed partial class MainWindowViewModel
         Raise(nameof(PlayerAspectLabel));
         Raise(nameof(PlayerAspectTip));
         Raise(nameof(IsPlayerAspectChanged));
-        Flash(InfoFlashIcon, "Aspect · " + AspectModes[_aspectIndex].Label, null);
+        Flash(InfoFlashIcon, "Aspect · " + AspectModes[_aspectIndex].Label);
     }
 
     private void CycleAspect() => SetAspect((_aspectIndex + 1) % AspectModes.Length);
@@ -712,7 +712,7 @@ public sealed partial class MainWindowViewModel
         Raise(nameof(PlayerSpeedLabel));
         Raise(nameof(PlayerSpeedTip));
         Raise(nameof(IsPlayerSpeedChanged));
-        Flash(SpeedFlashIcon, "Speed " + PlayerSpeedLabel, null);
+        Flash(SpeedFlashIcon, "Speed " + PlayerSpeedLabel);
     }
 
     public void SetPlayerViewport(double width, double height)
@@ -1453,7 +1453,7 @@ public sealed partial class MainWindowViewModel
                 break;
             case "flash-seek":
                 PlayerControlsVisible = false;
-                Flash(SeekForwardIcon, "+10 s", default);
+                Flash(SeekForwardIcon, "+10 s");
                 break;
             case "banner":
                 PlayerControlsVisible = false;
