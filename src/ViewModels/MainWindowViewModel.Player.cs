@@ -215,7 +215,7 @@ public sealed partial class MainWindowViewModel
         ? Services.TimeFormat.Range(next.Start, next.End) + "  " + next.Title
         : "Next programme unavailable";
 
-    // The parts the redesigned panel composes on its own.
+    // The parts the panel composes on its own.
     public string PlayerNowTitle => _playerSource?.Now?.Title ?? "Programme information unavailable";
 
     public string PlayerNowRange => _playerSource?.Now is { } now
