@@ -475,14 +475,14 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
 
     private void SyncRailSelection()
     {
-        var was = _refreshingCategories;
+        var wasRefreshing = _refreshingCategories;
         _refreshingCategories = true;
         _selectedRail = RailEntries.FirstOrDefault(e =>
             _showFavourites
                 ? e.IsFavourites
                 : _selectedCategory == null ? e.IsAll : e.Category == _selectedCategory);
-        _refreshingCategories = was;
-        if (!was) Raise(nameof(SelectedRailEntry));
+        _refreshingCategories = wasRefreshing;
+        if (!wasRefreshing) Raise(nameof(SelectedRailEntry));
     }
 
     private Task LoadMoreAsync() => IsLoading || !HasMore ? Task.CompletedTask : LoadPageAsync(_offset, append: true);
@@ -664,7 +664,7 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
             || _shell.ActivePlaylistId is not { } id) return;
         try
         {
-            string options;
+            string url;
             if (item.Kind == CatalogueKind.Series)
             {
                 if ((_primaryEpisode?.Episode ?? Episodes.FirstOrDefault()) is not { } episode)
@@ -672,18 +672,18 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
                     _shell.Notify("Episodes are still loading.", ToastKind.Info);
                     return;
                 }
-                options = _playlists.EpisodeTarget(id, episode).Url;
+                url = _playlists.EpisodeTarget(id, episode).Url;
             }
             else
             {
-                options = _playlists.Target(id, item).Url;
+                url = _playlists.Target(id, item).Url;
             }
             // Split the player command but pass the stream as one literal
             // argument; never concatenate provider strings into a shell.
             var parts = MainWindowViewModel.SplitCommand(command);
             var info = new ProcessStartInfo(parts[0]) { UseShellExecute = false };
             foreach (var part in parts.Skip(1)) info.ArgumentList.Add(part);
-            info.ArgumentList.Add(options);
+            info.ArgumentList.Add(url);
             Process.Start(info);
         }
         catch (Exception ex)
@@ -862,15 +862,15 @@ public sealed class CatalogueViewModel : ObservableObject, MainWindowViewModel.I
             var batch = candidates.Skip(offset).Take(4).ToList();
             var fetched = await Task.WhenAll(batch.Select(async item =>
             {
-                try { return (item, await _playlists.FetchShortEpgAsync(playlist, item.ProviderId, item.EpgChannelId)); }
-                catch { return (item, new List<Programme>()); }
+                try { return (item, programmes: await _playlists.FetchShortEpgAsync(playlist, item.ProviderId, item.EpgChannelId)); }
+                catch { return (item, programmes: new List<Programme>()); }
             }));
             if (version != _catalogueVersion || playlist != _shell.ActivePlaylistId) return;
             var now = DateTimeOffset.UtcNow;
             foreach (var result in fetched)
             {
-                result.item.Now = result.Item2.FirstOrDefault(programme => programme.Start <= now && programme.End > now);
-                result.item.Next = result.Item2.FirstOrDefault(programme => programme.Start > now);
+                result.item.Now = result.programmes.FirstOrDefault(programme => programme.Start <= now && programme.End > now);
+                result.item.Next = result.programmes.FirstOrDefault(programme => programme.Start > now);
             }
             Raise(nameof(Items));
         }
