@@ -178,8 +178,8 @@ public sealed class GuideViewModel : ObservableObject, MainWindowViewModel.IPage
             var day = DayOffset == 0
                 ? DateTimeOffset.Now.Date.AddHours(DateTimeOffset.Now.Hour).AddMinutes(DateTimeOffset.Now.Minute - DateTimeOffset.Now.Minute % 30).AddHours(-2)
                 : DateTimeOffset.Now.Date.AddDays(DayOffset);
-            var local = TimeZoneInfo.Local.GetUtcOffset(day);
-            var timelineStart = new DateTimeOffset(day, local).ToUniversalTime();
+            var utcOffset = TimeZoneInfo.Local.GetUtcOffset(day);
+            var timelineStart = new DateTimeOffset(day, utcOffset).ToUniversalTime();
             var timelineEnd = timelineStart.AddHours(24);
             var categoryId = SelectedCategory?.ProviderId is { Length: > 0 } ? SelectedCategory.ProviderId : null;
             var query = Query; var offset = 0; 
