@@ -253,7 +253,7 @@ public sealed class CyvofenDatabase
             using var cmd = db.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = "INSERT OR REPLACE INTO categories(playlist_id, kind, provider_id, name, item_count, sort_order, language)\nVALUES($playlist, $kind, $provider, $name, $count, $sort, $language);";
-            cmd.Parameters.AddWithValue("$language", CategoryLanguage.Detect(category.Name).Item1);
+            cmd.Parameters.AddWithValue("$language", CategoryLanguage.Detect(category.Name).Language);
             cmd.Parameters.AddWithValue("$playlist", playlistId);
             cmd.Parameters.AddWithValue("$kind", category.Kind.ApiName());
             cmd.Parameters.AddWithValue("$provider", category.ProviderId);
@@ -1001,7 +1001,7 @@ public sealed class CyvofenDatabase
         var idParam = update.Parameters.Add("$provider", SqliteType.Text);
         foreach (var item in pending)
         {
-            languageParam.Value = CategoryLanguage.Detect(item.name).Item1;
+            languageParam.Value = CategoryLanguage.Detect(item.name).Language;
             kindParam.Value = item.kind;
             idParam.Value = item.id;
             update.ExecuteNonQuery();
