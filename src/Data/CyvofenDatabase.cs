@@ -473,7 +473,7 @@ public sealed class CyvofenDatabase
         var result = new List<ContentItem>();
         while (reader.Read())
         {
-            var now_ = reader.IsDBNull(7) ? null : new Programme(ChannelKey(reader.IsDBNull(4) ? reader.GetString(0) : reader.GetString(4)), reader.GetString(7), reader.IsDBNull(8) ? null : reader.GetString(8), FromUnix(reader.GetDouble(9)), FromUnix(reader.GetDouble(10)));
+            var currentProgramme = reader.IsDBNull(7) ? null : new Programme(ChannelKey(reader.IsDBNull(4) ? reader.GetString(0) : reader.GetString(4)), reader.GetString(7), reader.IsDBNull(8) ? null : reader.GetString(8), FromUnix(reader.GetDouble(9)), FromUnix(reader.GetDouble(10)));
             var next = reader.IsDBNull(11) ? null : new Programme(ChannelKey(reader.IsDBNull(4) ? reader.GetString(0) : reader.GetString(4)), reader.GetString(11), null, FromUnix(reader.GetDouble(12)), FromUnix(reader.GetDouble(13)));
             result.Add(new ContentItem
             {
@@ -486,7 +486,7 @@ public sealed class CyvofenDatabase
                 ArtworkUrl = reader.IsDBNull(5) ? null : reader.GetString(5),
                 ContainerExtension = reader.IsDBNull(6) ? null : reader.GetString(6),
                 Synopsis = kind == CatalogueKind.Movie && !reader.IsDBNull(15) ? reader.GetString(15) : null,
-                Now = now_, Next = next, IsFavourite = reader.GetBoolean(14)
+                Now = currentProgramme, Next = next, IsFavourite = reader.GetBoolean(14)
             });
         }
         return result;
@@ -1024,7 +1024,7 @@ public sealed class CyvofenDatabase
             WHERE c.playlist_id = $playlist
             """;
         cmd.Parameters.AddWithValue("$playlist", playlistId.Value);
-        var groups = new Dictionary<string, (int live, int movie, int series, int total, bool hidden, int position, SortedSet<string> accepted)>();
+        var groups = new Dictionary<string, (int live, int movie, int series, int total, bool hidden, int position, SortedSet<string> prefixes)>();
         using (var reader = cmd.ExecuteReader())
             while (reader.Read())
             {
@@ -1038,10 +1038,10 @@ public sealed class CyvofenDatabase
                     default: g.series++; break;
                 }
                 g.total += reader.GetInt32(3);
-                if (g.accepted.Count < 8)
+                if (g.prefixes.Count < 8)
                 {
                     var (_, prefix) = CategoryLanguage.Detect(reader.GetString(2));
-                    if (prefix is not null) g.accepted.Add(prefix);
+                    if (prefix is not null) g.prefixes.Add(prefix);
                 }
                 groups[language] = g;
             }
@@ -1049,9 +1049,9 @@ public sealed class CyvofenDatabase
         {
             var key = pair.Key;
             var label = CategoryLanguage.DisplayName(pair.Key);
-            var accepted = pair.Value.accepted.Count > 0 ? [.. pair.Value.accepted]
+            var prefixes = pair.Value.prefixes.Count > 0 ? [.. pair.Value.prefixes]
                 : pair.Key == "en" ? ["no prefix"] : new List<string>();
-            return new LanguageGroup(key, label, accepted, pair.Value.live, pair.Value.movie, pair.Value.series, pair.Value.total, pair.Value.hidden, pair.Value.position);
+            return new LanguageGroup(key, label, prefixes, pair.Value.live, pair.Value.movie, pair.Value.series, pair.Value.total, pair.Value.hidden, pair.Value.position);
         }).OrderBy(group => group.Position).ThenByDescending(group => group.Items).ToList();
     }
 
@@ -1120,7 +1120,7 @@ public sealed class CyvofenDatabase
             using (var reader = cmd.ExecuteReader())
                 while (reader.Read()) keys.Add((reader.GetString(0), reader.GetInt32(1)));
             // Only languages without a saved position are ranked.
-            var rank = keys.Where(p => !known.TryGetValue(p.key, out var e) || e >= 100000)
+            var rank = keys.Where(p => !known.TryGetValue(p.key, out var position) || position >= 100000)
                 .OrderBy(p => p.key == "en" ? 0 : p.key == "intl" ? 1 : 2)
                 .ThenByDescending(p => p.items).Select(p => p.key).ToList();
             if (rank.Count == 0) return;
