@@ -41,7 +41,7 @@ public sealed class CyvofenDatabase
         var live = kind == CatalogueKind.Live;
         using var db = Open();
         using var cmd = db.CreateCommand();
-        var source = $"{(favouritesOnly ? "FROM favourites fv JOIN content_items i ON i.playlist_id = fv.playlist_id AND i.kind = fv.kind AND i.provider_id = fv.content_provider_id" : "FROM content_items i")}";
+        var source = favouritesOnly ? "FROM favourites fv JOIN content_items i ON i.playlist_id = fv.playlist_id AND i.kind = fv.kind AND i.provider_id = fv.content_provider_id" : "FROM content_items i";
         var filter = favouritesOnly ? "WHERE fv.playlist_id = $playlist AND fv.kind = $kind" : "WHERE i.playlist_id = $playlist AND i.kind = $kind";
         if (live) filter += " AND NOT EXISTS(SELECT 1 FROM hidden_live_categories h WHERE h.playlist_id = i.playlist_id AND h.provider_id = i.category_id)";
         if (!favouritesOnly) filter += " AND " + VisibleLanguageCondition;
