@@ -973,7 +973,7 @@ public sealed class CyvofenDatabase
             WHERE NOT EXISTS(SELECT 1 FROM app_metadata WHERE key = 'category_language_version' AND value = $version);
             INSERT OR REPLACE INTO app_metadata(key, value) VALUES('category_language_version', $version);
             """;
-        metadata.Parameters.AddWithValue("$version", "2");
+        metadata.Parameters.AddWithValue("$version", CategoryLanguage.Version.ToString());
         metadata.ExecuteNonQuery();
     }
 
