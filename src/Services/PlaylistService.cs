@@ -107,7 +107,7 @@ public sealed class PlaylistService
             using var client = new XtreamClient(new(server, username, password));
             await client.VerifyAsync(cancellationToken); cancellationToken.ThrowIfCancellationRequested();
             using var staging = new CatalogueStaging(_database);
-            var work = staging.Database; var generation = staging.PlaylistId; var imported = 0;
+            var staged = staging.Database; var stagedId = staging.PlaylistId; var imported = 0;
             var kinds = Enum.GetValues<CatalogueKind>();
             for (var kindIndex = 0; kindIndex < kinds.Length; kindIndex++)
             {
@@ -117,33 +117,33 @@ public sealed class PlaylistService
                 await foreach (var category in client.StreamCategoriesAsync(kind, cancellationToken))
                 {
                     categories.Add(category with { Position = categoryPosition++ });
-                    if (categories.Count >= 100) { work.InsertCategories(generation, categories); categories.Clear(); }
+                    if (categories.Count >= 100) { staged.InsertCategories(stagedId, categories); categories.Clear(); }
                 }
-                work.InsertCategories(generation, categories);
+                staged.InsertCategories(stagedId, categories);
                 var content = new List<ContentItem>(100);
-                var importedForCategory = 0;
+                var importedForKind = 0;
                 await foreach (var item in client.StreamContentAsync(kind, cancellationToken))
                 {
                     content.Add(item);
                     if (content.Count >= 100)
                     {
-                        work.InsertContent(generation, content);
-                        importedForCategory += content.Count;
+                        staged.InsertContent(stagedId, content);
+                        importedForKind += content.Count;
                         imported += content.Count;
                         content.Clear();
-                        _database.UpdateSync(playlistId, "syncing", Math.Min(84, 5 + kindIndex * 27 + Math.Min(26, importedForCategory / 100)));
+                        _database.UpdateSync(playlistId, "syncing", Math.Min(84, 5 + kindIndex * 27 + Math.Min(26, importedForKind / 100)));
                         Changed?.Invoke(this, EventArgs.Empty);
                     }
                 }
                 imported += content.Count;
-                work.InsertContent(generation, content);
-                work.RecountCategories(generation);
+                staged.InsertContent(stagedId, content);
+                staged.RecountCategories(stagedId);
                 _database.UpdateSync(playlistId, "syncing", 10 + kindIndex * 27);
                 Changed?.Invoke(this, EventArgs.Empty);
             }
             cancellationToken.ThrowIfCancellationRequested();
             if (imported == 0) throw new InvalidDataException("Provider returned an empty catalogue. Saved library retained.");
-            // Commit the staged workbook only after the complete catalogue has
+            // Commit the staged database only after the complete catalogue has
             // been assembled successfully.
             _database.CommitStagedCatalogue(staging.Database.DatabasePath, playlistId);
             _database.UpdateSync(playlistId, "syncing", 90);
@@ -158,7 +158,7 @@ public sealed class PlaylistService
     {
         using var staging = new CatalogueStaging(_database);
         var cutoff = DateTimeOffset.UtcNow.AddDays(7); var floor = DateTimeOffset.UtcNow.AddHours(-6);
-        // Stream XMLTV directly into the hidden staging workbook.
+        // Stream XMLTV directly into the hidden staging database.
         var batch = new List<Programme>(250); var importedCount = 0;
         await foreach (var programme in client.StreamXmlTvAsync(cancellationToken))
         {
