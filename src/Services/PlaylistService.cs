@@ -138,7 +138,7 @@ public sealed class PlaylistService
                 imported += content.Count;
                 staged.InsertContent(stagedId, content);
                 staged.RecountCategories(stagedId);
-                _database.UpdateSync(playlistId, "syncing", 10 + kindIndex * 27);
+                _database.UpdateSync(playlistId, "syncing", 5 + (kindIndex + 1) * 27);
                 Changed?.Invoke(this, EventArgs.Empty);
             }
             cancellationToken.ThrowIfCancellationRequested();

@@ -213,6 +213,31 @@ public sealed class PlaylistsTests
         Assert.True(database.GuideProgrammeCount(zeta) > 0);
     }
 
+    [Fact]
+    public async Task ImportProgressOnlyRisesThroughAKindOfManyItems()
+    {
+        // A provider of the stand-in with 700 channels, so each hundred moves the progress on.
+        var data = Path.Combine(TestData.Root, "many-channels.json");
+        File.WriteAllText(data, System.Text.Json.JsonSerializer.Serialize(new
+        {
+            users = new[] { new { username = "many", password = "many" } },
+            live_categories = new[] { new { id = "1", name = "EN | News" } },
+            live = Enumerable.Range(1, 700).Select(n => new { id = n, name = $"Channel {n}", category = "1", epg = $"ch{n}", logo = "logo-demo-news", shows = new[] { "News" } }),
+            vod_categories = Array.Empty<object>(), movies = Array.Empty<object>(), series_categories = Array.Empty<object>(), series = Array.Empty<object>()
+        }));
+        await StandIns.ProviderAsync(); // built once, before a second one starts
+        var url = await StandIns.StartAsync("provider", "/player_api.php", "--data", data);
+        var database = new CyvofenDatabase(TestData.NewDatabasePath());
+        var playlists = new PlaylistService(database, new CredentialStore());
+        var progress = new List<int>();
+        playlists.Changed += (_, _) => { lock (progress) progress.AddRange(database.GetPlaylists().Select(p => p.SyncProgress)); };
+
+        var id = await playlists.AddPlaylistAsync("Many", url, "many", "many");
+        await StandIns.Until(() => database.GetPlaylist(id)!.SyncState is "ready" or "error", TimeSpan.FromMinutes(2));
+        Assert.Equal(700, database.GetPlaylistCounts(id).Live);
+        lock (progress) Assert.Equal(progress.Order(), progress);
+    }
+
     [Theory]
     [InlineData("demo", "wrong")]
     [InlineData("expired", "expired")]

@@ -185,7 +185,7 @@ public sealed class PlaylistService
                     if (batch.Count >= 100) { staged.InsertContent(stagedId, batch); importedForKind += batch.Count; total += batch.Count; batch.Clear(); _database.UpdateSync(playlistId, "syncing", Math.Min(84, 5 + (kindIndex * 27) + Math.Min(26, importedForKind / 100))); Changed?.Invoke(this, EventArgs.Empty); }
                 }
                 total += batch.Count; staged.InsertContent(stagedId, batch); staged.RecountCategories(stagedId);
-                _database.UpdateSync(playlistId, "syncing", 10 + (kindIndex * 27)); Changed?.Invoke(this, EventArgs.Empty);
+                _database.UpdateSync(playlistId, "syncing", 5 + ((kindIndex + 1) * 27)); Changed?.Invoke(this, EventArgs.Empty);
                 kindIndex++;
             }
             cancellationToken.ThrowIfCancellationRequested();
