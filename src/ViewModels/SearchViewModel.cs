@@ -177,7 +177,7 @@ public sealed class SearchViewModel : ObservableObject, MainWindowViewModel.IPag
         foreach (var result in results.Where(result => result.items.Count > 0))
         {
             var section = new HomeSearchSection(result.kind);
-            section.LoadMoreCommand = new RelayCommand(async _ =>
+            section.LoadMoreCommand = new AsyncRelayCommand(async _ =>
             {
                 var page = await Task.Run(() => _database.Page(playlist, result.kind, null, query, section.Items.Count, 49));
                 if (version != _searchVersion || playlist != _shell.ActivePlaylistId) return;

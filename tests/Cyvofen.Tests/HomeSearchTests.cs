@@ -206,7 +206,9 @@ public sealed class HomeSearchTests
         Assert.Equal([movies], search.VisibleSections);
         Assert.Equal((48, true), (movies.PosterItems.Count, movies.ShowMoreVisible));
         movies.LoadMoreCommand!.Execute(null);
-        await StandIns.Until(() => movies.Items.Count == 60);
+        movies.LoadMoreCommand.Execute(null); // a double click fetches the next page once
+        await StandIns.Until(() => movies.Items.Count >= 60);
+        await Task.Delay(250);
         Assert.Equal(("60", false, "Movies  60"), (movies.CountText, movies.ShowMoreVisible, search.MoviesLabel));
         Assert.Equal(60, movies.Items.Select(item => item.ProviderId).Distinct().Count());
 

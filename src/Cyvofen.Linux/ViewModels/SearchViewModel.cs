@@ -192,7 +192,7 @@ public sealed class SearchViewModel : ObservableObject, MainWindowViewModel.IPag
         foreach (var result in pages.Where(result => result.items.Count > 0))
         {
             var section = new HomeSearchSection(result.kind);
-            section.LoadMoreCommand = new RelayCommand(async _ =>
+            section.LoadMoreCommand = new AsyncRelayCommand(async _ =>
             {
                 var more = await Task.Run(() => _database.Page(playlist, result.kind, null, query, section.Items.Count, 49));
                 if (version != _searchVersion || playlist != _shell.ActivePlaylistId)
