@@ -69,7 +69,7 @@ public sealed class CyvofenDatabase
         cmd.Parameters.AddWithValue("$kind", kind.ApiName());
         if (!string.IsNullOrEmpty(categoryId)) cmd.Parameters.AddWithValue("$category", categoryId);
         if (!string.IsNullOrEmpty(language)) cmd.Parameters.AddWithValue("$language", language);
-        if (query.Length > 0) cmd.Parameters.AddWithValue("$like", "%" + query.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%");
+        if (query.Length > 0) cmd.Parameters.AddWithValue("$like", LikePattern(query));
         if (live) cmd.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         cmd.Parameters.AddWithValue("$limit", limit);
         cmd.Parameters.AddWithValue("$offset", Math.Max(0, offset));
@@ -457,7 +457,7 @@ public sealed class CyvofenDatabase
                        JOIN language_preferences lp ON lp.playlist_id = lc.playlist_id AND lp.language = lc.language AND lp.hidden = 1
                        WHERE lc.playlist_id = i.playlist_id AND lc.kind = i.kind AND lc.provider_id = i.category_id)
               AND ($category = '' OR i.category_id = $category)
-              AND ($query = '' OR i.title LIKE $like COLLATE NOCASE)
+              AND ($query = '' OR i.title LIKE $like COLLATE NOCASE ESCAPE '\')
             ORDER BY i.title COLLATE NOCASE, i.provider_id
             LIMIT $limit OFFSET $offset;
             """;
@@ -465,7 +465,7 @@ public sealed class CyvofenDatabase
         cmd.Parameters.AddWithValue("$kind", kind.ApiName());
         cmd.Parameters.AddWithValue("$category", categoryId ?? string.Empty);
         cmd.Parameters.AddWithValue("$query", query.Trim());
-        cmd.Parameters.AddWithValue("$like", $"%{query.Trim()}%");
+        cmd.Parameters.AddWithValue("$like", LikePattern(query.Trim()));
         cmd.Parameters.AddWithValue("$now", now);
         cmd.Parameters.AddWithValue("$limit", limit);
         cmd.Parameters.AddWithValue("$offset", Math.Max(0, offset));
@@ -690,7 +690,7 @@ public sealed class CyvofenDatabase
               AND NOT EXISTS(SELECT 1 FROM categories lc
                        JOIN language_preferences lp ON lp.playlist_id = lc.playlist_id AND lp.language = lc.language AND lp.hidden = 1
                        WHERE lc.playlist_id = i.playlist_id AND lc.kind = i.kind AND lc.provider_id = i.category_id)
-              AND ($category = '' OR i.category_id = $category) AND ($query = '' OR i.title LIKE $query COLLATE NOCASE)
+              AND ($category = '' OR i.category_id = $category) AND ($query = '' OR i.title LIKE $query COLLATE NOCASE ESCAPE '\')
             ORDER BY EXISTS(
                        SELECT 1 FROM epg_programmes e
                        WHERE e.playlist_id = i.playlist_id
@@ -706,7 +706,7 @@ public sealed class CyvofenDatabase
         cmd.Parameters.AddWithValue("$end", end);
         cmd.Parameters.AddWithValue("$limit", Math.Clamp(channelLimit, 1, 200));
         cmd.Parameters.AddWithValue("$offset", Math.Max(0, offset));
-        cmd.Parameters.AddWithValue("$query", string.IsNullOrWhiteSpace(query) ? "" : $"%{query.Trim()}%");
+        cmd.Parameters.AddWithValue("$query", string.IsNullOrWhiteSpace(query) ? "" : LikePattern(query.Trim()));
         using var reader = cmd.ExecuteReader();
         var channels = new List<(string id, string name, string? art, string key, string? epg, string? ext)>();
         while (reader.Read()) channels.Add((reader.GetString(0), reader.GetString(1), reader.IsDBNull(2) ? null : reader.GetString(2), reader.GetString(3), reader.IsDBNull(4) ? null : reader.GetString(4), reader.IsDBNull(5) ? null : reader.GetString(5)));
@@ -904,6 +904,8 @@ public sealed class CyvofenDatabase
 
     private static DateTimeOffset FromUnix(double seconds) => DateTimeOffset.FromUnixTimeSeconds((long)seconds);
     private static string ChannelKey(string value) => value.Trim().ToLowerInvariant();
+    // A LIKE pattern that finds the text itself: its %, _ and \ are escaped (ESCAPE '\').
+    private static string LikePattern(string text) => "%" + text.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
     private static CatalogueKind ParseKind(string value) => value == "live" ? CatalogueKind.Live : value == "movie" ? CatalogueKind.Movie : CatalogueKind.Series;
 
     // ── Favourites and watch-history hygiene ──────────────────────────────

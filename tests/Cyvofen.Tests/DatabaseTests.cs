@@ -53,5 +53,10 @@ public sealed class DatabaseTests
         Assert.Equal(["100% Pure"], database.PageCatalogue(id, CatalogueKind.Movie, null, "%", 0, 20).Select(i => i.Title));
         Assert.Equal(20, database.PageCatalogue(id, CatalogueKind.Movie, null, null, 0, 20).Count);
         Assert.Empty(database.PageCatalogue(id, CatalogueKind.Live, null, "", 0, 20));
+
+        // Search and the Guide's channel search take the text as it is too.
+        Assert.Equal(["100% Pure"], database.Page(id, CatalogueKind.Movie, null, " % ", 0, 20).Select(i => i.Title));
+        database.InsertContent(id, [new ContentItem { ProviderId = "n1", Kind = CatalogueKind.Live, Title = "News_24" }, new ContentItem { ProviderId = "n2", Kind = CatalogueKind.Live, Title = "News 24" }]);
+        Assert.Equal(["News_24"], database.GetGuide(id, CatalogueKind.Live, null, DateTimeOffset.Now, query: "s_2").Select(c => c.Name));
     }
 }

@@ -108,7 +108,7 @@ LIMIT $limit OFFSET $offset;
         if (!string.IsNullOrEmpty(language))
             command.Parameters.AddWithValue("$language", language);
         if (query.Length > 0)
-            command.Parameters.AddWithValue("$like", "%" + query.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%");
+            command.Parameters.AddWithValue("$like", LikePattern(query));
         if (isLive)
             command.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         command.Parameters.AddWithValue("$limit", limit);
@@ -287,7 +287,7 @@ VALUES($playlist, $kind, $provider, $category, $title, $subtitle, $synopsis,
             command.Parameters.AddWithValue("$subtitle", (object?)item.Subtitle ?? DBNull.Value);
             command.Parameters.AddWithValue("$synopsis", (object?)item.Synopsis ?? DBNull.Value);
             command.Parameters.AddWithValue("$epg", (object?)item.EpgChannelId ?? DBNull.Value);
-            command.Parameters.AddWithValue("$epgkey", ChannelKey(item.EpgChannelId ?? item.ProviderId));
+            command.Parameters.AddWithValue("$epgkey", ChannelKey(string.IsNullOrWhiteSpace(item.EpgChannelId) ? item.ProviderId : item.EpgChannelId));
             command.Parameters.AddWithValue("$artwork", (object?)item.ArtworkUrl ?? DBNull.Value);
             command.Parameters.AddWithValue("$extension", (object?)item.ContainerExtension ?? DBNull.Value);
             command.ExecuteNonQuery();
@@ -454,7 +454,7 @@ WHERE i.playlist_id = $playlist AND i.kind = $kind
            JOIN language_preferences lp ON lp.playlist_id = lc.playlist_id AND lp.language = lc.language AND lp.hidden = 1
            WHERE lc.playlist_id = i.playlist_id AND lc.kind = i.kind AND lc.provider_id = i.category_id)
   AND ($category = '' OR i.category_id = $category)
-  AND ($query = '' OR i.title LIKE $like COLLATE NOCASE)
+  AND ($query = '' OR i.title LIKE $like COLLATE NOCASE ESCAPE '\')
 ORDER BY i.title COLLATE NOCASE, i.provider_id
 LIMIT $limit OFFSET $offset;
 """;
@@ -462,7 +462,7 @@ LIMIT $limit OFFSET $offset;
         command.Parameters.AddWithValue("$kind", kind.ApiName());
         command.Parameters.AddWithValue("$category", categoryId ?? "");
         command.Parameters.AddWithValue("$query", query.Trim());
-        command.Parameters.AddWithValue("$like", $"%{query.Trim()}%");
+        command.Parameters.AddWithValue("$like", LikePattern(query.Trim()));
         command.Parameters.AddWithValue("$now", now);
         command.Parameters.AddWithValue("$limit", limit);
         command.Parameters.AddWithValue("$offset", Math.Max(0, offset));
@@ -658,6 +658,8 @@ CREATE INDEX IF NOT EXISTS idx_episodes_series_order ON series_episodes(playlist
 
     private static DateTimeOffset FromUnix(double seconds) => DateTimeOffset.FromUnixTimeSeconds((long)seconds);
     private static string ChannelKey(string value) => value.Trim().ToLowerInvariant();
+    // A LIKE pattern that finds the text itself: its %, _ and \ are escaped (ESCAPE '\').
+    private static string LikePattern(string text) => "%" + text.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
 
     private static CatalogueKind ParseKind(string value) => value switch
     {
@@ -886,7 +888,7 @@ WHERE i.playlist_id = $playlist AND i.kind = 'live'
   AND NOT EXISTS(SELECT 1 FROM categories lc
            JOIN language_preferences lp ON lp.playlist_id = lc.playlist_id AND lp.language = lc.language AND lp.hidden = 1
            WHERE lc.playlist_id = i.playlist_id AND lc.kind = i.kind AND lc.provider_id = i.category_id)
-  AND ($category = '' OR i.category_id = $category) AND ($query = '' OR i.title LIKE $query COLLATE NOCASE)
+  AND ($category = '' OR i.category_id = $category) AND ($query = '' OR i.title LIKE $query COLLATE NOCASE ESCAPE '\')
 ORDER BY EXISTS(
            SELECT 1 FROM epg_programmes e
            WHERE e.playlist_id = i.playlist_id
@@ -902,7 +904,7 @@ LIMIT $limit OFFSET $offset;
         channelsCommand.Parameters.AddWithValue("$end", end);
         channelsCommand.Parameters.AddWithValue("$limit", Math.Clamp(channelLimit, 1, 200));
         channelsCommand.Parameters.AddWithValue("$offset", Math.Max(0, offset));
-        channelsCommand.Parameters.AddWithValue("$query", string.IsNullOrWhiteSpace(query) ? "" : $"%{query.Trim()}%");
+        channelsCommand.Parameters.AddWithValue("$query", string.IsNullOrWhiteSpace(query) ? "" : LikePattern(query.Trim()));
         using var reader = channelsCommand.ExecuteReader();
         var channels = new List<(string ProviderId, string Name, string? Artwork, string? Key, string? ChannelId, string? Extension)>();
         while (reader.Read()) channels.Add((reader.GetString(0), reader.GetString(1), reader.IsDBNull(2) ? null : reader.GetString(2),
