@@ -229,7 +229,7 @@ public sealed class GuideViewModel : ObservableObject, MainWindowViewModel.IPage
             RebuildRows(); RaiseGuideState();
                 _ = AttachShortEpgAsync(channels, playlistId, version, timelineStart, timelineEnd);
         }
-        catch (Exception ex) { _guideError = "Guide unavailable: " + ex.GetBaseException().Message; }
+        catch (Exception ex) { if (version == _version) { _guideError = "Guide unavailable: " + ex.GetBaseException().Message; RaiseGuideState(); } }
         finally { _loadingMore = false; }
     }
 

@@ -65,4 +65,11 @@ public sealed class TimelineScrollViewer : ScrollViewer
         }
         base.OnPointerReleased(e);
     }
+
+    // Capture can go without a release reaching the row (another window takes the pointer).
+    protected override void OnPointerCaptureLost(PointerCaptureLostEventArgs e)
+    {
+        _dragging = false;
+        base.OnPointerCaptureLost(e);
+    }
 }

@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -235,9 +237,11 @@ public sealed class GuideTests
     }
 
     // A playlist written straight into a database, with programmes placed by hand.
-    private static async Task<GuideViewModel> HandMadeAsync(int channels, params Programme[] programmes)
+    private static Task<GuideViewModel> HandMadeAsync(int channels, params Programme[] programmes) =>
+        HandMadeAsync(new CyvofenDatabase(TestData.NewDatabasePath()), channels, programmes);
+
+    private static async Task<GuideViewModel> HandMadeAsync(CyvofenDatabase database, int channels, params Programme[] programmes)
     {
-        var database = new CyvofenDatabase(TestData.NewDatabasePath());
         var id = database.AddPlaylist("Hand", "http://127.0.0.1:9", Guid.NewGuid().ToString("N"));
         database.InsertCategories(id, [new CategoryRecord(CatalogueKind.Live, "1", "EN | News", channels, 0)]);
         database.InsertContent(id, Enumerable.Range(1, channels).Select(n => new ContentItem
@@ -297,5 +301,37 @@ public sealed class GuideTests
         await few.LoadMoreAsync();
         await few.LoadMoreAsync();
         Assert.Equal(30, few.Rows.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task APageOfChannelsThatFailsToLoadSaysSo()
+    {
+        var database = new CyvofenDatabase(TestData.NewDatabasePath());
+        var guide = await HandMadeAsync(database, GuideViewModel.PageSize + 1);
+        var raised = new List<string?>();
+        guide.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        File.Delete(database.DatabasePath);
+
+        await guide.LoadMoreAsync();
+        Assert.StartsWith("Guide unavailable: ", guide.StatusText);
+        Assert.Contains(nameof(GuideViewModel.StatusText), raised);
+    }
+
+    [AvaloniaFact]
+    public void TheTimelinePansOnlyWhileItHoldsThePointer()
+    {
+        var timeline = new TimelineScrollViewer { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, Content = new Border { Width = 3000, Height = 100, Background = Brushes.Transparent } };
+        var window = new Window { Width = 800, Height = 100, Content = timeline };
+        IPointer? pointer = null;
+        timeline.AddHandler(InputElement.PointerPressedEvent, (_, e) => pointer = e.Pointer, RoutingStrategies.Tunnel);
+        window.Show();
+
+        window.MouseDown(new Avalonia.Point(400, 50), MouseButton.Left);
+        window.MouseMove(new Avalonia.Point(300, 50));
+        Assert.Equal(100, timeline.Offset.X);
+        pointer!.Capture(null); // the pointer is taken away mid-drag and no release comes
+        window.MouseMove(new Avalonia.Point(100, 50));
+        Assert.Equal(100, timeline.Offset.X);
+        window.Close();
     }
 }

@@ -235,7 +235,7 @@ public sealed class GuideViewModel : ObservableObject, MainWindowViewModel.IPage
             RaiseGuideState();
             _ = AttachShortEpgAsync(page, playlistId, version, timelineStart, timelineEnd);
         }
-        catch (Exception exception) { _guideError = "Guide unavailable: " + exception.GetBaseException().Message; }
+        catch (Exception exception) { if (version == _version) { _guideError = "Guide unavailable: " + exception.GetBaseException().Message; RaiseGuideState(); } }
         finally { _loadingMore = false; }
     }
 
