@@ -2,11 +2,12 @@ using System.ComponentModel;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Cyvofen.Windows.Services;
 
 // User preferences, kept as JSON under LocalApplicationData/Cyvofen and saved on every change.
-public sealed class AppSettings : INotifyPropertyChanged
+public sealed class AppSettings : INotifyPropertyChanged, IJsonOnDeserializing, IJsonOnDeserialized
 {
     private static readonly string FilePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Cyvofen", "settings.json");
@@ -72,6 +73,10 @@ public sealed class AppSettings : INotifyPropertyChanged
         Save();
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
+
+    // The file's values are set without a save each: nothing is written while it is read.
+    void IJsonOnDeserializing.OnDeserializing() => _loading = true;
+    void IJsonOnDeserialized.OnDeserialized() => _loading = false;
 
     private static AppSettings Load()
     {

@@ -71,6 +71,12 @@ public sealed class SettingsTests : IDisposable
         Assert.Contains(":deinterlace=0", VlcPlayerService.MediaOptions(page.Prefs));
         var saved = Saved();
         Assert.Equal(("live", 30, "off", 5000), (saved.StartPage, saved.SeekStepSeconds, saved.Deinterlace, saved.NetworkCachingMs));
+
+        // Reading the file writes nothing back, so a value that cannot be read costs none of the others.
+        var text = File.ReadAllText(SettingsFile).Replace("\"Muted\": false", "\"Muted\": \"no\"");
+        File.WriteAllText(SettingsFile, text);
+        Assert.ThrowsAny<JsonException>(Saved);
+        Assert.Equal(text, File.ReadAllText(SettingsFile));
     }
 
     [AvaloniaFact]
