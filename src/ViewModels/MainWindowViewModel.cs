@@ -446,12 +446,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             _playerStopTask ??= Task.Run(player.Stop);
             try { await _playerStopTask.WaitAsync(TimeSpan.FromSeconds(8)); }
-            catch
+            catch (TimeoutException)
             {
                 _playerStartupError = "The media engine is still stopping. Wait a moment, then choose Back again.";
                 RaisePlayerState();
                 return;
             }
+            catch { _playerStopTask = null; }
         }
         if (request != _playbackRequest) return;
         _playerStopTask = null;

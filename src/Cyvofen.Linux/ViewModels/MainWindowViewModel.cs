@@ -432,11 +432,15 @@ public sealed class MainWindowViewModel : ObservableObject
             {
                 await _playerStopTask.WaitAsync(TimeSpan.FromSeconds(8));
             }
-            catch
+            catch (TimeoutException)
             {
                 _playerStartupError = "The media engine is still stopping. Wait a moment, then choose Back again.";
                 RaisePlayerState();
                 return;
+            }
+            catch
+            {
+                _playerStopTask = null;
             }
         }
         if (request != _playbackRequest)
