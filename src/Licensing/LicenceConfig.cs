@@ -47,8 +47,9 @@ public static class ExternalBrowser
             {
                 info.ArgumentList.Add(uri.AbsoluteUri);
             }
+            // With the shell, a browser that is already running takes the page and no process is returned.
             using var process = Process.Start(info);
-            return process is not null;
+            return process is not null || info.UseShellExecute;
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or PlatformNotSupportedException)
         {
